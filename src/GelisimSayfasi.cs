@@ -1,7 +1,7 @@
 using System.Windows;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 using static KursRota.CourseTools;
 
 namespace KursRota;

@@ -7,9 +7,9 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using ALMERO.Belge;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Belge;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace KursRota;
 

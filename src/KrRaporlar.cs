@@ -70,7 +70,7 @@ public static class KrRaporlar
             if (x.EnEski is { } t)
             {
                 var metin = CourseTools.SablonMetni(app, "taksit_gecikti", null, veli,
-                    new() { ["vade"] = ValueFormatter.TarihBicim(t["vade_tarihi"]), ["tutar"] = ValueFormatter.ParaBicim(t["kalan"], "₺") });
+                    new Dictionary<string, string> { ["vade"] = ValueFormatter.TarihBicim(t["vade_tarihi"]), ["tutar"] = ValueFormatter.ParaBicim(t["kalan"], "₺") });
                 var wa = CourseTools.WhatsAppLink(veli.Metin("telefon"), metin);
                 islem = KrArayuz.Sarmal(
                     wa is null ? null : UiFactory.Buton("WhatsApp", "hayalet", "whatsapp", () => Ileti.Baglanti(wa)),
