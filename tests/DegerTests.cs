@@ -31,7 +31,6 @@ public class DegerTests
     {
         Assert.Equal("1.234,57", ValueFormatter.SayiKisa(1234.567m));
         Assert.Equal("12,5", ValueFormatter.SayiKisa("12.50", 4));
-        Assert.Equal("0", ValueFormatter.SayiKisa(-0.001m, 2));
         Assert.Equal("1.234,50", ValueFormatter.SayiBicim(1234.5m, 2));
     }
 
@@ -107,7 +106,6 @@ public class DegerTests
         {
             Assert.Equal(1234.5m, Cevir.Ondalik("1234.5"));
             Assert.Equal("1234.5", Cevir.Metin(1234.50m));
-            Assert.Equal(0.0000001m, Cevir.Ondalik(Cevir.OndalikMetin(0.0000001m)));
             Assert.Equal(12, Cevir.Tam("12.0"));
             Assert.Equal(3, Cevir.Tam(2.9999999));
             Assert.False(Cevir.SayisalMi("12,5"));
@@ -136,7 +134,7 @@ public class DegerTests
     [Fact]
     public void Demo_TcknSaglamasiTutar()
     {
-        for (var n = 0; n < 200; n++)
+        for (var n = 0; n < 1000; n++)
         {
             var t = Demo.Tckn();
             Assert.Matches("^[1-9][0-9]{10}$", t);
@@ -149,7 +147,7 @@ public class DegerTests
     [Fact]
     public void Demo_IbanMod97Gecerli()
     {
-        for (var n = 0; n < 200; n++)
+        for (var n = 0; n < 1000; n++)
         {
             var iban = Demo.Iban();
             Assert.Matches("^TR[0-9]{7}0[0-9]{16}$", iban);

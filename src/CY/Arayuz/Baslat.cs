@@ -15,14 +15,70 @@ public static class Baslat
     }
 
     /// <summary>Kurumun varsayılan veritabanı dosyası (yerel uygulama verisi altında).</summary>
-    public static string VarsayilanDbYolu(ArayuzSektoru sektor) => throw new NotImplementedException();
+    public static string VarsayilanDbYolu(ArayuzSektoru sektor)
+    {
+        var ad = sektor.Marka?.AsciiAd is { Length: > 0 } a ? a : "Uygulama";
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ad, ad.ToLowerInvariant() + ".db");
+    }
 
     /// <summary>Sektörün tanımı ve davranışlarıyla veritabanını açar.</summary>
-    public static Uygulama UygulamaAc(ArayuzSektoru sektor, string dbYolu) => throw new NotImplementedException();
+    public static Uygulama UygulamaAc(ArayuzSektoru sektor, string dbYolu)
+    {
+        var d = new Davranis();
+        sektor.Davranislar(d);
+        return new Uygulama(dbYolu, sektor.TanimJson, d);
+    }
 
-    /// <summary>Taze veritabanına demo verisini kurar: kurum adı, yönetici hesabı, demo yükleyiciler.</summary>
-    public static Uygulama DemoKur(ArayuzSektoru sektor, string dbYolu, string yoneticiEposta = "yonetici@demo.example", string yoneticiSifre = "demo1234") => throw new NotImplementedException();
+    /// <summary>Taze veritabanına demo verisini kurar: kurum adı, yönetici hesabı, oturumsuz demo yükleyiciler.</summary>
+    public static Uygulama DemoKur(ArayuzSektoru sektor, string dbYolu, string yoneticiEposta = "yonetici@demo.example", string yoneticiSifre = "demo1234")
+    {
+        if (File.Exists(dbYolu)) File.Delete(dbYolu);
+        var app = UygulamaAc(sektor, dbYolu);
+        app.Db.Islem(() =>
+        {
+            app.AyarYaz("firma_adi", sektor.DemoFirmaAdi);
+            app.KullaniciOlustur("Demo Yönetici", yoneticiEposta, yoneticiSifre, "yonetici", true);
+            app.Kimlik.Cikis();
+            foreach (var yukle in app.Davranis.DemoYukleyiciler) yukle(app);
+        });
+        return app;
+    }
 
-    /// <summary>Öz testleri taze demo veritabanında çalıştırır.</summary>
-    public static int TestleriCalistir(ArayuzSektoru sektor, TextWriter cikti) => throw new NotImplementedException();
+    /// <summary>Öz testleri, her biri taze demo veritabanının kopyasında çalıştırır; "N passed, N failed" ile kapanır.</summary>
+    public static int TestleriCalistir(ArayuzSektoru sektor, TextWriter cikti)
+    {
+        var klasor = Path.Combine(Path.GetTempPath(), "kr-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(klasor);
+        try
+        {
+            var sablon = Path.Combine(klasor, "demo.db");
+            List<(string Ad, Action<Uygulama> Govde)> testler;
+            using (var demo = DemoKur(sektor, sablon)) testler = demo.Davranis.Testler;
+            int gecen = 0, kalan = 0;
+            for (int i = 0; i < testler.Count; i++)
+            {
+                var dosya = Path.Combine(klasor, $"test-{i}.db");
+                File.Copy(sablon, dosya);
+                using var app = UygulamaAc(sektor, dosya);
+                app.DisaAktarmaKlasoru = klasor;
+                try
+                {
+                    testler[i].Govde(app);
+                    gecen++;
+                    cikti.WriteLine("PASS " + testler[i].Ad);
+                }
+                catch (Exception ex)
+                {
+                    kalan++;
+                    cikti.WriteLine($"FAIL {testler[i].Ad}: {ex.GetType().Name}: {ex.Message}");
+                }
+            }
+            cikti.WriteLine($"{gecen} passed, {kalan} failed");
+            return kalan == 0 ? 0 : 1;
+        }
+        finally
+        {
+            try { Directory.Delete(klasor, true); } catch (IOException) { }
+        }
+    }
 }

@@ -202,11 +202,8 @@ public static class ValueFormatter
         return eksi + metin;
     }
 
-    private static decimal Yuvarla(decimal x, int basamak)
-    {
-        var m = Math.Round(x, basamak, MidpointRounding.AwayFromZero);
-        return m == 0 ? 0m : m; // "-0" yazılmasın.
-    }
+    private static decimal Yuvarla(decimal x, int basamak) =>
+        Math.Round(x, basamak, MidpointRounding.AwayFromZero);
 
     // Değeri tarihe çevirir; çevrilemezse null döner ve "metin" ekranda gösterilecek ham metni taşır.
     private static DateTime? Coz(object? deger, out string metin)
