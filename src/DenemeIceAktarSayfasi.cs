@@ -313,7 +313,7 @@ public static class DenemeIceAktarSayfasi
         var siralamaTablo = UiFactory.Tablo(siralamaSutun, siralamaRows, onSec: i => Gezgin.Ac("deneme_sonuc", ilk15[i].Id));
         kart.Add(UiFactory.Kart(UiFactory.GenisTablo(siralamaTablo, 760 + dersler.Count * 80),
             "Sıralama (ilk 15)",
-            UiFactory.Buton("Tüm sonuçlar", "hayalet", "liste", () => Gezgin.Liste("deneme_sonuc", new { deneme.Id }))));
+            UiFactory.Buton("Tüm sonuçlar", "hayalet", "liste", () => Gezgin.Liste("deneme_sonuc", new { deneme_sinavi_id = deneme.Id }))));
 
         // Şube × kazanım başarı haritası.
         var kazanimAnahtar = new Dictionary<long, long>();

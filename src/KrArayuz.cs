@@ -107,10 +107,10 @@ public static class KrArayuz
         if (app.Kimlik.Izin("kayit", "yaz"))
         {
             // The owner is notified only when the new record is actually saved (non-null result).
-            eylemler.Add(UiFactory.Buton("Yeni kayıt / sözleşme", "ana", "ekle", () => { if (Gezgin.YeniKayit("kayit", new { ogrenci_id = k.Id, veli_id = k.Bos("veli_id") ? (long?)null : k.Tam("veli_id") }) != null) KayitIslemleri.Duyur("ogrenci", k.Id); }));
+            eylemler.Add(UiFactory.Buton("Yeni kayıt / sözleşme", "ana", "ekle", () => { if (Gezgin.YeniKayit("kayit", new { ogrenci_id = k.Id, odeyen_veli_id = k.Bos("veli_id") ? (long?)null : k.Tam("veli_id") }) != null) KayitIslemleri.Duyur("ogrenci", k.Id); }));
         }
         if (app.Kimlik.RolIzinli("rehber", "ogretmen", "sekreter"))
-            eylemler.Add(UiFactory.Buton("Gelişim raporu", "ikincil", "grafik", () => Gezgin.Sayfa("gelisim-raporu", new { ogrenci_id = k.Id })));
+            eylemler.Add(UiFactory.Buton("Gelişim raporu", "ikincil", "grafik", () => Gezgin.Sayfa("gelisim-raporu", new { ogrenci = k.Id })));
         var yas = CourseTools.Yas(k.MetinVeyaNull("dogum_tarihi"));
         // With no birth date the age is null and no consent warning is shown.
         var uyari = yas != null && yas >= 18 && k.Tam("ogrenci_rizasi_alindi") != 1
@@ -204,7 +204,7 @@ public static class KrArayuz
             var hedef = d;
             Action ac = sec != null
                 ? () => sec(hedef)
-                : () => Gezgin.Sayfa("hizli-yoklama", hedef.Oturum == null ? (object)new { tarih, program_id = hedef.Program.Id } : new { tarih, oturum_id = hedef.Oturum.Id });
+                : () => Gezgin.Sayfa("hizli-yoklama", hedef.Oturum == null ? (object)new { tarih, program = hedef.Program.Id } : new { tarih, oturum = hedef.Oturum.Id });
             panel.Children.Add(UiFactory.ListeOgesi(baslik, alt, ton == "kirmizi" ? "kirmizi" : ton == "yesil" ? "yesil" : "ana", UiFactory.Rozet(durum, ton), ac));
         }
         return (panel, gecikmis);

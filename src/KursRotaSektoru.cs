@@ -317,29 +317,29 @@ public sealed class KursRotaSektoru : ArayuzSektoru
         var oturum = app.Db.Satir("SELECT o.`id`, o.`tarih` FROM `ders_oturum` o WHERE o.`durum` = 'yapildi' AND o.`sube_id` IS NOT NULL AND o.`gelmeyen_sayisi` > 0 ORDER BY o.`tarih` DESC, o.`baslangic_saat` DESC LIMIT 1");
         if (oturum is not null)
         {
-            yield return new EkranSenaryosu("sayfa-hizli-yoklama-oturum", "s:hizli-yoklama", new { tarih = oturum.Metin("tarih"), oturumId = oturum.Id });
+            yield return new EkranSenaryosu("sayfa-hizli-yoklama-oturum", "s:hizli-yoklama", new { tarih = oturum.Metin("tarih"), oturum = oturum.Id });
         }
         var paketOturum = app.Db.Satir("SELECT o.`id`, o.`tarih` FROM `ders_oturum` o WHERE o.`durum` = 'yapildi' AND o.`tur` = 'bireysel' ORDER BY o.`tarih` DESC LIMIT 1");
         if (paketOturum is not null)
         {
-            yield return new EkranSenaryosu("sayfa-hizli-yoklama-paket", "s:hizli-yoklama", new { tarih = paketOturum.Metin("tarih"), oturumId = paketOturum.Id });
+            yield return new EkranSenaryosu("sayfa-hizli-yoklama-paket", "s:hizli-yoklama", new { tarih = paketOturum.Metin("tarih"), oturum = paketOturum.Id });
         }
         // Rapor onayı verilmiş bir öğrencinin deneme sonucu.
         var raporOgrencisi = app.Db.DegerTam("SELECT `ogrenci_id` FROM `deneme_sonuc` r JOIN `ogrenci` o ON o.`id` = r.`ogrenci_id` WHERE o.`rapor_onay_tarihi` IS NOT NULL ORDER BY r.`id` LIMIT 1");
         // DegerTam gives 0 when no row is found, so 0 means there is no scenario to build.
         if (raporOgrencisi != 0)
         {
-            yield return new EkranSenaryosu("sayfa-gelisim-raporu-ogrenci", "s:gelisim-raporu", new { ogrenciId = raporOgrencisi });
+            yield return new EkranSenaryosu("sayfa-gelisim-raporu-ogrenci", "s:gelisim-raporu", new { ogrenci = raporOgrencisi });
         }
         var sube = app.Db.DegerTam("SELECT `id` FROM `sube` WHERE `kod` = 'LGS-8A'");
         if (sube != 0)
         {
-            yield return new EkranSenaryosu("sayfa-gelisim-raporu-sube", "s:gelisim-raporu", new { subeId = sube });
+            yield return new EkranSenaryosu("sayfa-gelisim-raporu-sube", "s:gelisim-raporu", new { sube });
         }
         var deneme = app.Db.DegerTam("SELECT `id` FROM `deneme_sinavi` WHERE `katilan_sayisi` > 0 ORDER BY `tarih` DESC LIMIT 1");
         if (deneme != 0)
         {
-            yield return new EkranSenaryosu("sayfa-deneme-ice-aktar-analiz", "s:deneme-ice-aktar", new { denemeId = deneme });
+            yield return new EkranSenaryosu("sayfa-deneme-ice-aktar-analiz", "s:deneme-ice-aktar", new { deneme });
         }
         if (deneme != 0)
         {
@@ -355,9 +355,9 @@ public sealed class KursRotaSektoru : ArayuzSektoru
                 $"{(i == 3 ? "OGR-YOK-999;Bilinmeyen Öğrenci" : o.Metin("ogrenci_no") + ";" + o.Metin("ad") + " " + o.Metin("soyad"))};{new string('A', 45)}"));
             yield return new EkranSenaryosu("sayfa-deneme-ice-aktar-onizleme", "s:deneme-ice-aktar", new
             {
-                denemeId = deneme, bicim = "csv",
+                deneme, bicim = "csv",
                 sablon = bilgi.Metin("ice_aktarma_sablonu").Length > 0 ? bilgi.Metin("ice_aktarma_sablonu") : CourseTools.VarsayilanSablon("csv", 45),
-                icerik, sartlar = "1",
+                icerik, onizle = "1",
             });
         }
     }
