@@ -155,11 +155,10 @@ public sealed class Uygulama : IDisposable
             {
                 k = kayit.Kopya();
                 k.Remove("id");
-                VarsayilanlariDoldur(varlik, k, true);
+                VarsayilanlariDoldur(varlik, k);
             }
             var liste = kalemler?.Select(x => x.Kopya()).ToList();
             if (Davranis.KaydetOnceler.TryGetValue(varlik, out var once)) k = once(k, eski, this, liste);
-            if (eski is null) VarsayilanlariDoldur(varlik, k, false);
             if (secenek.Denetim) Denetle(v, k);
 
             string? altTablo = v.Kalemler;
@@ -167,7 +166,7 @@ public sealed class Uygulama : IDisposable
             {
                 foreach (var satir in liste)
                 {
-                    VarsayilanlariDoldur(altTablo, satir, false);
+                    VarsayilanlariDoldur(altTablo, satir);
                     Hesapla(Varlik(altTablo), satir, []);
                 }
             }
@@ -216,13 +215,13 @@ public sealed class Uygulama : IDisposable
         deger is string s && s.Length == 0 && alan.Tur is "tam" or "bayrak" or "bag" or "ondalik" or "para" or "oran" ? null : deger;
 
     /// <summary>Yeni kayıtta boş alanlara tanımın ve davranışların varsayılanlarını yazar.</summary>
-    public void VarsayilanlariDoldur(string varlik, Kayit k, bool davranislar = true)
+    public void VarsayilanlariDoldur(string varlik, Kayit k)
     {
         foreach (var alan in Varlik(varlik).Alanlar.Values.Where(a => !a.Sanal))
         {
             if (!k.Bos(alan.Ad)) continue;
             object? deger = null;
-            if (davranislar && Davranis.Varsayilanlar.TryGetValue((varlik, alan.Ad), out var f)) deger = f(this);
+            if (Davranis.Varsayilanlar.TryGetValue((varlik, alan.Ad), out var f)) deger = f(this);
             deger ??= alan.Varsayilan switch
             {
                 "bugun" => ValueFormatter.Bugun(),
