@@ -60,7 +60,7 @@ public class ArayuzKuralTestleri
         Assert.Equal(1, sayac);
     }
 
-    [Fact(Skip = "needs Uygulama")]
+    [Fact]
     public void Dene_HataBildirilirBasariTrue()
     {
         var yol = Path.Combine(Path.GetTempPath(), "kr-" + Guid.NewGuid().ToString("N") + ".db");
