@@ -51,9 +51,8 @@ public class BelgeTestleri
         Assert.DoesNotContain("**vurgulu", metin);
     }
 
-    // --- Kabul testleri: demo verisiyle (veri çatısı gelince açılacak) ------
+    // --- Kabul testleri: demo verisiyle ------
 
-    const string Atla = "needs the data framework";
     static readonly Lazy<Uygulama> demo = new(() =>
     {
         string klasor = Path.Combine(Path.GetTempPath(), "kursrota-belge-" + Guid.NewGuid().ToString("N"));
@@ -82,7 +81,7 @@ public class BelgeTestleri
         return File.ReadAllLines(yol, Encoding.UTF8);
     }
 
-    [Fact(Skip = Atla)]
+    [Fact]
     public void Sozlesme_NoAdlarUcretYaziylaTaksitler()
     {
         var kayit = App.Listele("kayit", new Kosul { ["durum"] = "aktif" })
@@ -101,7 +100,7 @@ public class BelgeTestleri
         Assert.Contains(App.Ayar("firma_adi")!, metin);
     }
 
-    [Fact(Skip = Atla)]
+    [Fact]
     public void Makbuz_VeHakedisPusulasi()
     {
         var t = App.Listele("tahsilat", new Kosul { ["iptal !="] = 1 }).First();
@@ -114,14 +113,14 @@ public class BelgeTestleri
         Assert.Contains(ValueFormatter.ParaBicim(h["toplam_hakedis"], "₺"), pusula);
     }
 
-    [Fact(Skip = Atla)]
+    [Fact]
     public void IptalTahsilatinMakbuzu_Reddedilir()
     {
         var t = App.Listele("tahsilat", new Kosul { ["iptal"] = 1 }).First();
         Assert.Contains("yazdırılamaz", Assert.Throws<Hata>(() => BelgeServisi.Yazdir(App, "tahsilat-makbuzu", t)).Message);
     }
 
-    [Fact(Skip = Atla)]
+    [Fact]
     public void GelisimRaporu_OgrenciVeSube()
     {
         var ogr = App.Bul("ogrenci", App.Db.DegerTam("SELECT `ogrenci_id` FROM `deneme_sonuc` ORDER BY `id` LIMIT 1"))!;
@@ -139,7 +138,7 @@ public class BelgeTestleri
             Assert.Contains(App.GorunumAdi("ogrenci", k.Tam("ogrenci_id")), toplu);
     }
 
-    [Fact(Skip = Atla)]
+    [Fact]
     public void MuhasebeCsv_OnayliHakedisler()
     {
         string ay = App.Listele("ogretmen_hakedis", new Kosul { ["durum"] = "onaylandi" }).First().Metin("donem_ay");
@@ -149,7 +148,7 @@ public class BelgeTestleri
         Assert.All(satirlar.Skip(1), s => Assert.Contains(";" + ay + ";", s));
     }
 
-    [Fact(Skip = Atla)]
+    [Fact]
     public void MebbisListesi_BaslikVeKayitBasinaSatir()
     {
         var kayitlar = App.Listele("kayit", new Kosul { ["durum"] = "aktif" });
