@@ -43,7 +43,9 @@ internal sealed class FormPenceresi : Window
             pencere.Owner = sahip;
             pencere.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         }
-        return pencere.ShowDialog() == true ? pencere.KaydedilenId : null;
+        if (pencere.ShowDialog() != true || pencere.KaydedilenId is not long kaydedilen) return null;
+        KayitIslemleri.Duyur(varlik, kaydedilen);
+        return kaydedilen;
     }
 
     /// <summary>Formun başlangıç kaydı: düzenlemede saklı kayıt; yenide tanım ve sektör varsayılanları, ön değerler; sonra FormOnce.</summary>
