@@ -110,8 +110,7 @@ internal static class DetayEkrani
         KayitIslemleri.Dene(app, () =>
         {
             var kayit = app.Bul(varlik, id) ?? throw new Hata("Kayıt bulunamadı.");
-            var yol = BelgeServisi.Yazdir(app, belge, kayit);
-            KabukAraclari.DosyaAc(yol);
+            BelgeServisi.Yazdir(app, belge, kayit);
         });
     }
 
@@ -121,8 +120,6 @@ internal static class DetayEkrani
         var soru = tekil + " \"" + app.GorunumAdi(varlik, id) + "\" silinsin mi? Bu işlem geri alınamaz.";
         if (!KabukAraclari.Onayla(kabuk.Pencere, soru, "Sil")) return;
         if (!KayitIslemleri.Dene(app, () => app.Sil(varlik, id))) return;
-        app.Bildir("basari", tekil + " silindi.");
-        KayitIslemleri.Duyur(varlik, id);
         if (kabuk.GeriVar) kabuk.Geri();
         else kabuk.Git(ListeEkrani.Olustur(kabuk, varlik, null));
     }

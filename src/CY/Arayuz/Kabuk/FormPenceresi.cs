@@ -44,14 +44,12 @@ internal sealed class FormPenceresi : Window
             pencere.WindowStartupLocation = WindowStartupLocation.CenterOwner;
         }
         if (pencere.ShowDialog() != true || pencere.KaydedilenId is not long kaydedilen) return null;
-        KayitIslemleri.Duyur(varlik, kaydedilen);
         return kaydedilen;
     }
 
     /// <summary>Formun başlangıç kaydı: düzenlemede saklı kayıt; yenide tanım ve sektör varsayılanları, ön değerler; sonra FormOnce.</summary>
     static Kayit Hazirla(Uygulama app, string varlik, long? id, Kayit? onDegerler)
     {
-        var vt = app.Varlik(varlik);
         Kayit k;
         if (id is long mevcut)
         {
@@ -59,33 +57,12 @@ internal sealed class FormPenceresi : Window
         }
         else
         {
-            k = new Kayit();
-            foreach (var (ad, at) in vt.Alanlar)
-                if (!at.Sanal && !Cevir.Bos(at.Varsayilan)) k[ad] = TanimVarsayilani(at);
-            foreach (var ((v, alan), f) in app.Davranis.Varsayilanlar)
-            {
-                if (v != varlik) continue;
-                var d = f(app);
-                if (!Cevir.Bos(d)) k[alan] = d;
-            }
-            if (onDegerler is not null)
-                foreach (var (alan, d) in onDegerler) k[alan] = d;
+            k = onDegerler?.Kopya() ?? new Kayit();
+            app.VarsayilanlariDoldur(varlik, k);
         }
         if (app.Davranis.FormOnceler.TryGetValue(varlik, out var formOnce)) k = formOnce(k, app, id);
         return k;
     }
-
-    static object? TanimVarsayilani(AlanTanimi at) => Cevir.Metin(at.Varsayilan) switch
-    {
-        "bugun" => ValueFormatter.Bugun(),
-        "simdi" => at.Tur switch
-        {
-            "saat" => Saat.Simdi.ToString("HH:mm", Inv),
-            "tarih" => ValueFormatter.Bugun(),
-            _ => ValueFormatter.Simdi(),
-        },
-        _ => at.Varsayilan,
-    };
 
     FormPenceresi(Uygulama app, string varlik, long? id, Kayit kayit)
     {

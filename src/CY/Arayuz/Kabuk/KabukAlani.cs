@@ -1,3 +1,4 @@
+using System.Windows.Documents;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -159,11 +160,17 @@ internal sealed class KabukAlani : Grid
         var ust = new StackPanel();
         var markaKutusu = new Border { Background = new SolidColorBrush(vurgu), Padding = new Thickness(18, 16, 18, 16) };
         var markaYazilari = new StackPanel();
-        markaYazilari.Children.Add(new TextBlock
+        var markaSimgesi = Simgeler.Olustur(marka?.Ikon, 18);
+        markaSimgesi.Margin = new Thickness(0, 0, 8, 0);
+        var markaSatiri = new StackPanel { Orientation = Orientation.Horizontal };
+        markaSatiri.Children.Add(markaSimgesi);
+        markaSatiri.Children.Add(new TextBlock
         {
-            Text = KabukAraclari.Simge(marka?.Ikon) + "  " + (marka?.Ad ?? ""),
-            Foreground = Brushes.White, FontSize = 18, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis,
+            Text = marka?.Ad ?? "",
+            FontSize = 18, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis,
         });
+        TextElement.SetForeground(markaSatiri, Brushes.White);
+        markaYazilari.Children.Add(markaSatiri);
         var firma = App.Ayar("firma_adi");
         if (!string.IsNullOrWhiteSpace(firma))
             markaYazilari.Children.Add(new TextBlock { Text = firma, Foreground = Brushes.White, Opacity = 0.85, FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });

@@ -208,25 +208,6 @@ internal static class KabukAraclari
         catch (FormatException) { return Color.FromRgb(0x43, 0x38, 0xca); }
     }
 
-    /// <summary>Simge adının basit karşılığı (giriş maddeleri ve marka için).</summary>
-    public static string Simge(string? ad) => ad switch
-    {
-        "kep" => "🎓",
-        "belge" => "📄",
-        "onay" or "tik" => "✔",
-        "hedef" => "🎯",
-        "cuzdan" or "para" => "💳",
-        "kalkan" => "🛡",
-        "takvim" => "📅",
-        "grafik" => "📊",
-        "mesaj" or "whatsapp" => "💬",
-        "kullanicilar" or "hesap" => "👥",
-        "yildiz" => "★",
-        "uyari" => "⚠",
-        "liste" => "☰",
-        _ => "•",
-    };
-
     /// <summary>Etiket metni (alanın üstünde küçük, soluk yazı).</summary>
     public static TextBlock Etiket(string metin) => UiFactory.Yazi(metin, true, 12);
 
@@ -254,15 +235,9 @@ internal static class KabukAraclari
         return sonuc == MessageBoxResult.Yes;
     }
 
-    static string? sonAcilan;
-    static DateTime sonAcilis;
-
-    /// <summary>Dosyayı ya da bağlantıyı sistemin varsayılan programıyla açar (aynı dosya art arda bir kez).</summary>
+    /// <summary>Dosyayı ya da bağlantıyı sistemin varsayılan programıyla açar.</summary>
     public static void DosyaAc(string yol)
     {
-        if (yol == sonAcilan && DateTime.Now - sonAcilis < TimeSpan.FromSeconds(3)) return;
-        sonAcilan = yol;
-        sonAcilis = DateTime.Now;
         try
         {
             Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true });

@@ -1,3 +1,4 @@
+using System.Windows.Documents;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -14,7 +15,7 @@ internal static class MarkaPaneli
         var dock = new DockPanel { LastChildFill = false };
 
         var ust = new StackPanel();
-        ust.Children.Add(Yazi(KabukAraclari.Simge(marka?.Ikon), 40, FontWeights.Normal, 1));
+        ust.Children.Add(Simge(marka?.Ikon, 40));
         ust.Children.Add(Yazi(marka?.Ad ?? "", 30, FontWeights.Bold, 1, 8));
         if (!string.IsNullOrWhiteSpace(marka?.Slogan)) ust.Children.Add(Yazi(marka!.Slogan, 15, FontWeights.Normal, 0.9, 6));
         if (!string.IsNullOrWhiteSpace(marka?.Sektor)) ust.Children.Add(Yazi(marka!.Sektor, 12, FontWeights.Normal, 0.75, 4));
@@ -28,7 +29,7 @@ internal static class MarkaPaneli
                 var ikon = parca.Length > 1 ? parca[0] : "";
                 var metin = parca.Length > 1 ? parca[1] : parca[0];
                 var satir = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
-                var simge = Yazi(KabukAraclari.Simge(ikon), 15, FontWeights.Normal, 1);
+                var simge = Simge(ikon, 15);
                 simge.Width = 28;
                 DockPanel.SetDock(simge, Dock.Left);
                 satir.Children.Add(simge);
@@ -53,6 +54,14 @@ internal static class MarkaPaneli
             Padding = new Thickness(36, 40, 36, 24),
             Child = dock,
         };
+    }
+
+    static FrameworkElement Simge(string? ad, double boyut)
+    {
+        var simge = Simgeler.Olustur(ad, boyut);
+        simge.HorizontalAlignment = HorizontalAlignment.Left;
+        TextElement.SetForeground(simge, Brushes.White);
+        return simge;
     }
 
     static TextBlock Yazi(string metin, double boyut, FontWeight kalinlik, double opaklik, double ust = 0) => new()
