@@ -132,6 +132,14 @@ public class DegerTests
     // --- Demo değerleri -----------------------------------------------------
 
     [Fact]
+    public void Kayit_EksikAlanNullOkunur()
+    {
+        var k = new Kayit { ["bos"] = "" };
+        Assert.Null(k["yok"]);
+        Assert.Equal(("", null, 0L, true, true), (k.Metin("yok"), k.MetinVeyaNull("bos"), k.Tam("yok"), k.Bos("yok"), k.Bos("bos")));
+    }
+
+    [Fact]
     public void Demo_TcknSaglamasiTutar()
     {
         for (var n = 0; n < 1000; n++)
