@@ -19,38 +19,32 @@ public sealed class SayfaBaglami
     /// <summary>Nesnenin açık özelliklerinden (ya da sözlükten) metin parametrelerle; değerler Cevir.Metin ile yazılır, null null kalır.</summary>
     public SayfaBaglami(object? parametreler)
     {
-        switch (parametreler)
+        foreach (var (ad, deger) in Ozellikler(parametreler)) Parametreler[ad] = deger is null or DBNull ? null : Cevir.Metin(deger);
+    }
+
+    /// <summary>Anonim nesnenin (ya da sözlüğün) özellikleri, ad → değer.</summary>
+    internal static Dictionary<string, object?> Ozellikler(object? nesne)
+    {
+        var sonuc = new Dictionary<string, object?>(StringComparer.Ordinal);
+        switch (nesne)
         {
             case null:
                 break;
             case IEnumerable<KeyValuePair<string, object?>> ciftler:
-                foreach (var (ad, deger) in ciftler)
-                {
-                    Ekle(ad, deger);
-                }
-
+                foreach (var (ad, deger) in ciftler) sonuc[ad] = deger;
                 break;
             case IDictionary sozluk:
-                foreach (DictionaryEntry g in sozluk)
-                {
-                    Ekle(Cevir.Metin(g.Key), g.Value);
-                }
-
+                foreach (DictionaryEntry g in sozluk) sonuc[Cevir.Metin(g.Key)] = g.Value;
                 break;
             default:
-                foreach (var o in parametreler.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+                foreach (var o in nesne.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
-                    if (o.CanRead && o.GetIndexParameters().Length == 0)
-                    {
-                        Ekle(o.Name, o.GetValue(parametreler));
-                    }
+                    if (o.CanRead && o.GetIndexParameters().Length == 0) sonuc[o.Name] = o.GetValue(nesne);
                 }
-
                 break;
         }
+        return sonuc;
     }
-
-    private void Ekle(string ad, object? deger) => Parametreler[ad] = deger is null or DBNull ? null : Cevir.Metin(deger);
 
     /// <summary>Parametre; yoksa, null ya da boşsa null.</summary>
     public string? Al(string ad) => Parametreler.TryGetValue(ad, out var deger) && !string.IsNullOrEmpty(deger) ? deger : null;

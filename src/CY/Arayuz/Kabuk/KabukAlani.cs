@@ -429,7 +429,7 @@ internal sealed class KabukAlani : Grid
         if (filtre is not null)
         {
             kosul = new Kosul();
-            foreach (var (alan, deger) in KabukAraclari.Ozellikler(filtre)) kosul[alan] = deger;
+            foreach (var (alan, deger) in SayfaBaglami.Ozellikler(filtre)) kosul[alan] = deger;
         }
         Ilerle(ListeEkrani.Olustur(this, varlik, kosul));
     }
@@ -456,7 +456,7 @@ internal sealed class KabukAlani : Grid
     {
         if (!Yazilir(varlik)) return null;
         var on = new Kayit();
-        foreach (var (alan, deger) in KabukAraclari.Ozellikler(onDegerler)) on[alan] = deger;
+        foreach (var (alan, deger) in SayfaBaglami.Ozellikler(onDegerler)) on[alan] = deger;
         return FormPenceresi.Ac(App, Pencere, varlik, null, on);
     }
 

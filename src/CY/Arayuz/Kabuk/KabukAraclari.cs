@@ -14,31 +14,6 @@ internal static class KabukAraclari
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
-    /// <summary>Anonim nesnenin (ya da sözlüğün) özellikleri, ad → değer.</summary>
-    public static Dictionary<string, object?> Ozellikler(object? nesne)
-    {
-        var sonuc = new Dictionary<string, object?>(StringComparer.Ordinal);
-        switch (nesne)
-        {
-            case null:
-                break;
-            case IDictionary<string, object?> s:
-                foreach (var (k, v) in s) sonuc[k] = v;
-                break;
-            case IDictionary<string, string?> s:
-                foreach (var (k, v) in s) sonuc[k] = v;
-                break;
-            case IDictionary s:
-                foreach (DictionaryEntry g in s) sonuc[Convert.ToString(g.Key, Inv) ?? ""] = g.Value;
-                break;
-            default:
-                foreach (var o in nesne.GetType().GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
-                    if (o.GetIndexParameters().Length == 0) sonuc[o.Name] = o.GetValue(nesne);
-                break;
-        }
-        return sonuc;
-    }
-
     /// <summary>Alan değerinin ekrandaki metni (seçenek etiketi, bağlı kaydın adı, tarih, para…).</summary>
     public static string Goster(Uygulama app, string varlik, string alan, object? deger)
     {
