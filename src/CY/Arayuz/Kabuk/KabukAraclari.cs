@@ -23,14 +23,9 @@ internal static class KabukAraclari
         switch (at.Tur)
         {
             case "secim":
-                return app.Goster(varlik, alan, deger);
             case "coklu":
-                return string.Join(", ", Cevir.Metin(deger).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Select(s => app.Goster(varlik, alan, s)));
             case "bag":
-                var id = Cevir.Tam(deger);
-                if (id == 0) return "";
-                return at.Bag == "kullanici" ? app.KullaniciAdi(id) : at.Bag is { Length: > 0 } ? app.GorunumAdi(at.Bag, id) : Cevir.Metin(deger);
+                return app.Goster(varlik, alan, deger);
             case "tarih":
                 return ValueFormatter.TarihBicim(deger);
             case "tarih_saat":
