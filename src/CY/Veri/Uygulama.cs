@@ -324,7 +324,8 @@ public sealed class Uygulama : IDisposable
         }
         if (a.Tur == "bag" && a.Bag is { } bag)
         {
-            return bag == "kullanici" ? KullaniciAdi(Cevir.Tam(deger)) : GorunumAdi(bag, Cevir.Tam(deger));
+            long id = Cevir.Tam(deger);
+            return id == 0 ? "" : bag == "kullanici" ? KullaniciAdi(id) : GorunumAdi(bag, id);
         }
         return Cevir.Metin(deger);
     }
