@@ -467,27 +467,19 @@ internal sealed class KabukAlani : Grid
         return FormPenceresi.Ac(App, Pencere, varlik, id, null) is not null;
     }
 
-    bool Okunur(string varlik)
-    {
-        if (!App.Tanim.Varliklar.ContainsKey(varlik))
-        {
-            App.Bildir("hata", "Bilinmeyen tablo: " + varlik);
-            return false;
-        }
-        if (App.Kimlik.Izin(varlik, "oku")) return true;
-        App.Bildir("uyari", "Bu kayıtları görme izniniz yok.");
-        return false;
-    }
+    bool Okunur(string varlik) => Izinli(varlik, "oku", "Bu kayıtları görme izniniz yok.");
 
-    bool Yazilir(string varlik)
+    bool Yazilir(string varlik) => Izinli(varlik, "yaz", "Bu tabloya kayıt yazma izniniz yok.");
+
+    bool Izinli(string varlik, string islem, string uyari)
     {
         if (!App.Tanim.Varliklar.ContainsKey(varlik))
         {
             App.Bildir("hata", "Bilinmeyen tablo: " + varlik);
             return false;
         }
-        if (App.Kimlik.Izin(varlik, "yaz")) return true;
-        App.Bildir("uyari", "Bu tabloya kayıt yazma izniniz yok.");
+        if (App.Kimlik.Izin(varlik, islem)) return true;
+        App.Bildir("uyari", uyari);
         return false;
     }
 
