@@ -158,20 +158,25 @@ public sealed class Uygulama : IDisposable
                 VarsayilanlariDoldur(varlik, k);
             }
             var liste = kalemler?.Select(x => x.Kopya()).ToList();
+            string? altTablo = v.Kalemler;
+            var altSatirlar = liste ?? (altTablo is not null && eski is not null ? Kalemler(varlik, eski.Id) : []);
+            // Kanca güncel tutarları görsün diye hesap kancadan önce de yapılır; kancanın yazdıklarıyla sonra yinelenir.
+            void Hesaplar()
+            {
+                if (liste is not null && altTablo is not null)
+                {
+                    foreach (var satir in liste)
+                    {
+                        VarsayilanlariDoldur(altTablo, satir);
+                        Hesapla(Varlik(altTablo), satir, []);
+                    }
+                }
+                Hesapla(v, k, altSatirlar);
+            }
+            Hesaplar();
             if (Davranis.KaydetOnceler.TryGetValue(varlik, out var once)) k = once(k, eski, this, liste);
             if (secenek.Denetim) Denetle(v, k);
-
-            string? altTablo = v.Kalemler;
-            if (liste is not null && altTablo is not null)
-            {
-                foreach (var satir in liste)
-                {
-                    VarsayilanlariDoldur(altTablo, satir);
-                    Hesapla(Varlik(altTablo), satir, []);
-                }
-            }
-            var altSatirlar = liste ?? (altTablo is not null && eski is not null ? Kalemler(varlik, eski.Id) : []);
-            Hesapla(v, k, altSatirlar);
+            Hesaplar();
             if (eski is null) Numarala(v, k);
 
             var sutunlar = v.Alanlar.Values.Where(a => !a.Sanal && k.ContainsKey(a.Ad)).ToList();
