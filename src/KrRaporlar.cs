@@ -74,7 +74,7 @@ public static class KrRaporlar
                 var wa = CourseTools.WhatsAppLink(veli.Metin("telefon"), metin);
                 islem = KrArayuz.Sarmal(
                     wa is null ? null : UiFactory.Buton("WhatsApp", "hayalet", "whatsapp", () => Ileti.Baglanti(wa)),
-                    UiFactory.Baglanti("Mesaj kaydı", () => { if (Gezgin.YeniKayit("mesaj_kaydi", new { veli_id = vid, sablon = "taksit_gecikti" }) is not null) b.Yenile(); }));
+                    UiFactory.Baglanti("Mesaj kaydı", () => { if (Gezgin.YeniKayit("mesaj_kaydi", new { veli_id = vid, sablon = "taksit_gecikti", icerik = metin }) is not null) b.Yenile(); }));
             }
             liste.Add([UiFactory.IkiSatir(veli.Metin("ad_soyad"), string.Join(", ", x.Ogrenciler.Select(o => app.GorunumAdi("ogrenci", o)))), ValueFormatter.TelefonBicim(veli.Metin("telefon")),
                 ..hucre, UiFactory.Kalin(ValueFormatter.ParaBicim(x.Kova.Sum(), "₺")), islem]);

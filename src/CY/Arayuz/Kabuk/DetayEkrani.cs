@@ -36,9 +36,10 @@ internal static class DetayEkrani
             if (bt.Varlik != varlik || !app.Davranis.BelgeYazicilari.ContainsKey(belge) || !BelgeUygun(app, belge, k)) continue;
             g.Aksiyonlar.Add(UiFactory.Buton(bt.Baslik.Length > 0 ? bt.Baslik : belge, "ikincil", "yazdir", () => Yazdir(app, belge, varlik, id)));
         }
+        // Sektörün kendi detay eki olan tabloda sayfa düğmelerini o ek, kendi rol denetimiyle koyar.
         foreach (var (sayfa, st) in app.Tanim.Sayfalar)
         {
-            if (st.Varlik != varlik || !app.Davranis.Sayfalar.ContainsKey(sayfa)) continue;
+            if (st.Varlik != varlik || !app.Davranis.Sayfalar.ContainsKey(sayfa) || !app.Kimlik.Izin(varlik, "yaz") || app.Davranis.DetayEkleri.ContainsKey(varlik)) continue;
             g.Aksiyonlar.Add(UiFactory.Buton(st.Baslik.Length > 0 ? st.Baslik : sayfa, "ikincil", st.Ikon ?? "ileri",
                 () => kabuk.Sayfa(sayfa, new { v = varlik, id })));
         }

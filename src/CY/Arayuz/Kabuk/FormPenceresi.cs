@@ -173,7 +173,7 @@ internal sealed class FormPenceresi : Window
                 var s = UiFactory.Sayi(etiket, Cevir.Bos(deger) ? null : Cevir.Ondalik(deger), basamak);
                 return (s, () => s.Deger is decimal d
                     ? (at.Tur == "tam" ? (object)(long)Math.Round(d, MidpointRounding.AwayFromZero) : d, null)
-                    : (null, null));
+                    : (null, s.Okunamaz ? "Sayı girin." : null));
             }
             case "tarih":
             {

@@ -234,7 +234,8 @@ internal sealed class KabukAlani : Grid
                 NavOgesi("r:" + anahtar, Baslik(st, anahtar), () => Git(RaporEkrani(anahtar, new SayfaBaglami())));
         }
 
-        var sayfalar = tanim.Sayfalar.Where(s => davranis.Sayfalar.ContainsKey(s.Key)).ToList();
+        // Bir tablo adlandıran sayfa yalnız o tabloya yazabilen role sunulur.
+        var sayfalar = tanim.Sayfalar.Where(s => davranis.Sayfalar.ContainsKey(s.Key) && (s.Value.Varlik is null || App.Kimlik.Izin(s.Value.Varlik, "yaz"))).ToList();
         if (sayfalar.Count > 0)
         {
             NavGrup("Sayfalar");

@@ -196,7 +196,7 @@ internal static class ListeEkrani
             if (s is DataGridRow { Item: ListeSatiri satir }) kabuk.Ac(varlik, satir.Id);
         })));
         izgara.RowStyle = satirStili;
-        izgara.KeyDown += (_, e) =>
+        izgara.PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && izgara.SelectedItem is ListeSatiri satir)
             {

@@ -62,13 +62,14 @@ public class SayiAlani : StackPanel
     /// <summary>Sayı; boş ya da okunamayan metinde null.</summary>
     public decimal? Deger
     {
-        get => decimal.TryParse(_kutu.Text.Trim().Replace(',', '.'), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, Inv, out var d)
-            ? Sinirla(d)
-            : null;
+        get => KabukAraclari.SayiCoz(_kutu.Text) is { } d ? Sinirla(d) : null;
         set => _kutu.Text = value is { } d
             ? Sinirla(d).ToString(_basamak > 0 ? "0." + new string('#', _basamak) : "0", Inv).Replace('.', ',')
             : string.Empty;
     }
+
+    /// <summary>Metin boş değil ama sayı olarak okunamıyor.</summary>
+    internal bool Okunamaz => !string.IsNullOrWhiteSpace(_kutu.Text) && Deger is null;
 
     private decimal Sinirla(decimal d)
     {
