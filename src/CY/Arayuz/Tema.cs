@@ -9,7 +9,7 @@ namespace CY.Arayuz;
 /// <summary>Ekran parçalarının fırçaları ve stilleri; kabuk Application.Current.Resources'a uygular.</summary>
 public static class Tema
 {
-    private static readonly Color VarsayilanVurgu = Color.FromRgb(0x43, 0x38, 0xCA);
+    internal static readonly Color VarsayilanVurgu = Color.FromRgb(0x43, 0x38, 0xCA);
 
     // Ton → (güçlü renk, açık zemin, zemin üstü yazı).
     private static readonly Dictionary<string, (string Renk, string Zemin, string Yazi)> Paletler = new()

@@ -44,14 +44,7 @@ public static class Cevir
             case bool b:
                 return b ? 1 : 0;
             case double or float:
-                var d = Convert.ToDouble(x, Inv);
-                if (double.IsNaN(d))
-                {
-                    return 0;
-                }
-
-                d = Math.Round(d, MidpointRounding.AwayFromZero);
-                return d >= long.MaxValue ? long.MaxValue : d <= long.MinValue ? long.MinValue : (long)d;
+                return (long)Math.Round(Convert.ToDouble(x, Inv), MidpointRounding.AwayFromZero);
         }
 
         if (x is string or JsonElement)
@@ -109,7 +102,7 @@ public static class Cevir
         _ => j.GetRawText(),
     };
 
-    // Metin ya da JSON değerinden ayrıştırılacak sayı metnini çıkarır; JSON metni gibi tırnaklı yazılmış sayıyı da kabul eder.
+    // Metin ya da JSON değerinden ayrıştırılacak sayı metnini çıkarır.
     private static string? SayiMetni(object x)
     {
         var s = x switch
@@ -119,11 +112,6 @@ public static class Cevir
             _ => null,
         };
         s = s?.Trim();
-        if (s is { Length: >= 2 } && s[0] == '"' && s[^1] == '"')
-        {
-            s = s[1..^1].Trim();
-        }
-
         return string.IsNullOrEmpty(s) ? null : s;
     }
 
@@ -141,13 +129,7 @@ public static class Cevir
                 m = b ? 1m : 0m;
                 return true;
             case double or float:
-                var d = Convert.ToDouble(x, Inv);
-                if (double.IsNaN(d) || double.IsInfinity(d) || Math.Abs(d) >= (double)decimal.MaxValue)
-                {
-                    return false;
-                }
-
-                m = (decimal)d;
+                m = (decimal)Convert.ToDouble(x, Inv);
                 return true;
             case string or JsonElement:
                 var s = SayiMetni(x);
@@ -162,7 +144,6 @@ public static class Cevir
 
     private static long TamaYuvarla(decimal m)
     {
-        m = Math.Round(m, MidpointRounding.AwayFromZero);
-        return m >= long.MaxValue ? long.MaxValue : m <= long.MinValue ? long.MinValue : (long)m;
+        return (long)Math.Round(m, MidpointRounding.AwayFromZero);
     }
 }

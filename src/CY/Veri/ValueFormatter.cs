@@ -72,8 +72,7 @@ public static class ValueFormatter
     }
 
     /// <summary>Ayın Türkçe adı (1 = Ocak … 12 = Aralık).</summary>
-    public static string AyAdi(int ay) =>
-        ay is >= 1 and <= 12 ? Aylar[ay - 1] : throw new ArgumentOutOfRangeException(nameof(ay), ay, "Ay 1-12 arasında olmalı.");
+    public static string AyAdi(int ay) => Aylar[ay - 1];
 
     /// <summary>ISO haftanın günü: Pazartesi = 1 … Pazar = 7.</summary>
     public static int IsoGun(DateTime tarih) => tarih.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)tarih.DayOfWeek;
@@ -82,24 +81,9 @@ public static class ValueFormatter
     public static int GunFarki(string bas, string bit) =>
         Coz(bas, out _) is { } b && Coz(bit, out _) is { } s ? (int)(s.Date - b.Date).TotalDays : 0;
 
-    /// <summary>Tarihe gün ("day"), hafta ("week"), ay ("month") ya da yıl ("year") ekler; ay sonu taşarsa ayın son gününe çekilir. Sonuç "yyyy-MM-dd".</summary>
-    public static string TarihEkle(string tarih, int miktar, string birim = "day")
-    {
-        if (Coz(tarih, out var metin) is not { } t)
-        {
-            return metin;
-        }
-
-        t = birim.Trim().ToLowerInvariant() switch
-        {
-            "day" or "days" or "gun" or "gün" => t.AddDays(miktar),
-            "week" or "weeks" or "hafta" => t.AddDays(7 * miktar),
-            "month" or "months" or "ay" => t.AddMonths(miktar),
-            "year" or "years" or "yil" or "yıl" => t.AddYears(miktar),
-            _ => throw new ArgumentException("Bilinmeyen tarih birimi: " + birim, nameof(birim)),
-        };
-        return t.ToString("yyyy-MM-dd", Inv);
-    }
+    /// <summary>Tarihe gün ("day") ekler. Sonuç "yyyy-MM-dd".</summary>
+    public static string TarihEkle(string tarih, int miktar, string birim = "day") =>
+        Coz(tarih, out var metin) is { } t ? t.AddDays(miktar).ToString("yyyy-MM-dd", Inv) : metin;
 
     /// <summary>Kısa Türkçe sayı: binlik '.', ondalık ',', en çok <paramref name="basamak"/> ondalık, sondaki sıfırlar yok (12,5); boş değer "".</summary>
     public static string SayiKisa(object? deger, int basamak = 2)
@@ -109,7 +93,6 @@ public static class ValueFormatter
             return Cevir.Metin(deger).Trim();
         }
 
-        basamak = Math.Clamp(basamak, 0, 20);
         var m = Yuvarla(Cevir.Ondalik(deger), basamak);
         return m.ToString("#,##0" + (basamak > 0 ? "." + new string('#', basamak) : string.Empty), TrSayi);
     }
@@ -122,17 +105,12 @@ public static class ValueFormatter
             return Cevir.Metin(deger).Trim();
         }
 
-        basamak = Math.Clamp(basamak, 0, 20);
         return Yuvarla(Cevir.Ondalik(deger), basamak).ToString("N" + basamak.ToString(Inv), TrSayi);
     }
 
-    /// <summary>Para tutarı, ör. "1.234,50 ₺" (sembol verilmezse ₺, "" verilirse sembolsüz); boş değer 0 sayılır.</summary>
-    public static string ParaBicim(object? deger, string? sembol = null)
-    {
-        var tutar = Yuvarla(Cevir.Ondalik(deger), 2).ToString("N2", TrSayi);
-        sembol ??= "₺";
-        return sembol.Length == 0 ? tutar : tutar + " " + sembol;
-    }
+    /// <summary>Para tutarı, ör. "1.234,50 ₺" (sembol verilmezse ₺); boş değer 0 sayılır.</summary>
+    public static string ParaBicim(object? deger, string? sembol = null) =>
+        Yuvarla(Cevir.Ondalik(deger), 2).ToString("N2", TrSayi) + " " + (sembol ?? "₺");
 
     /// <summary>Metni en çok <paramref name="uzunluk"/> karaktere kısaltır, kesilen metnin sonuna "…" koyar.</summary>
     public static string Kisalt(string metin, int uzunluk)
@@ -143,18 +121,7 @@ public static class ValueFormatter
             return metin;
         }
 
-        if (uzunluk <= 1)
-        {
-            return uzunluk == 1 ? "…" : string.Empty;
-        }
-
-        var kes = uzunluk - 1;
-        if (char.IsLowSurrogate(metin[kes]))
-        {
-            kes--;
-        }
-
-        return metin[..kes].TrimEnd() + "…";
+        return metin[..(uzunluk - 1)].TrimEnd() + "…";
     }
 
     /// <summary>Türk telefonunu "0532 123 45 67" biçiminde gösterir; tanınmayan numara olduğu gibi (kırpılmış) döner.</summary>

@@ -47,7 +47,7 @@ internal static class KabukAraclari
         }
     }
 
-    static readonly string[] SaatBicimleri = ["H:mm", "HH:mm", "H.mm", "HH.mm", "H"];
+    static readonly string[] SaatBicimleri = ["H:mm", "HH:mm"];
 
     /// <summary>Yazılmış metni alanın türüne göre saklanacak değere çevirir; boş metin null, çözülemeyen metin hata iletisi.</summary>
     public static (object? Deger, string? Hata) AlanCoz(AlanTanimi a, string? metin)
@@ -144,39 +144,16 @@ internal static class KabukAraclari
         return decimal.TryParse(s, NumberStyles.Number, Inv, out var m) ? m : null;
     }
 
-    /// <summary>Satır tonunun arka plan fırçası (sari, gri, kirmizi, yesil); yoksa saydam.</summary>
-    public static Brush TonFircasi(string? ton) => ton switch
-    {
-        "sari" => Firca("#FEF3C7"),
-        "gri" => Firca("#EEF0F3"),
-        "kirmizi" => Firca("#FEE2E2"),
-        "yesil" => Firca("#DCFCE7"),
-        _ => Brushes.Transparent,
-    };
+    /// <summary>Satır tonunun temadaki açık zemin fırçası (Tonlar); ton yoksa saydam.</summary>
+    public static Brush TonFircasi(string? ton) =>
+        ton is not null && Application.Current?.TryFindResource(Tonlar.Zemin(ton)) is Brush f ? f : Brushes.Transparent;
 
-    /// <summary>Bildirim türünün rengi: hata kırmızı, uyarı kehribar, başarı yeşil, diğerleri mavi.</summary>
-    public static Brush BildirimFircasi(string tur) => tur switch
-    {
-        "hata" => Firca("#DC2626"),
-        "uyari" => Firca("#D97706"),
-        "basari" => Firca("#16A34A"),
-        _ => Firca("#2563EB"),
-    };
-
-    /// <summary>Onaltılık renkten dondurulmuş fırça.</summary>
-    public static SolidColorBrush Firca(string hex)
-    {
-        var f = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
-        f.Freeze();
-        return f;
-    }
+    /// <summary>Bildirim türünün temadaki rengi: hata kırmızı, uyarı kehribar, başarı yeşil.</summary>
+    public static Brush BildirimFircasi(string tur) =>
+        Application.Current?.TryFindResource(Tonlar.Renk(tur)) as Brush ?? Brushes.Gray;
 
     /// <summary>Markanın vurgu rengi.</summary>
-    public static Color Vurgu(Marka? marka)
-    {
-        try { return (Color)ColorConverter.ConvertFromString(marka?.Renk is { Length: > 0 } r ? r : "#4338ca"); }
-        catch (FormatException) { return Color.FromRgb(0x43, 0x38, 0xca); }
-    }
+    public static Color Vurgu(Marka? marka) => RenkAraclari.Coz(marka?.Renk, Tema.VarsayilanVurgu);
 
     /// <summary>Etiket metni (alanın üstünde küçük, soluk yazı).</summary>
     public static TextBlock Etiket(string metin) => UiFactory.Yazi(metin, true, 12);

@@ -50,25 +50,12 @@ public sealed class SayfaIcerigi
 /// <summary>Renk çözümleme.</summary>
 public static class RenkAraclari
 {
-    /// <summary>"#rgb", "#rrggbb" ya da "#aarrggbb" metnini renge çevirir; boş ya da geçersizse varsayılan.</summary>
+    /// <summary>"#rrggbb" metnini renge çevirir; boş ya da geçersizse varsayılan.</summary>
     public static Color Coz(string? renk, Color varsayilan)
     {
         var s = (renk ?? string.Empty).Trim().TrimStart('#');
-        if (s.Length == 3)
-        {
-            s = string.Concat(s.Select(c => new string(c, 2)));
-        }
-
-        if (s.Length == 6)
-        {
-            s = "FF" + s;
-        }
-
-        if (s.Length != 8 || !uint.TryParse(s, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var v))
-        {
-            return varsayilan;
-        }
-
-        return Color.FromArgb((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+        return s.Length == 6 && uint.TryParse(s, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var v)
+            ? Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v)
+            : varsayilan;
     }
 }
