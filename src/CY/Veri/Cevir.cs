@@ -142,8 +142,5 @@ public static class Cevir
         }
     }
 
-    private static long TamaYuvarla(decimal m)
-    {
-        return (long)Math.Round(m, MidpointRounding.AwayFromZero);
-    }
+    private static long TamaYuvarla(decimal m) => (long)Math.Round(m, MidpointRounding.AwayFromZero);
 }
