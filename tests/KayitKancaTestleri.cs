@@ -30,6 +30,12 @@ public class KayitKancaTestleri
         Assert.Equal(kalemler.Sum(x => x.Ondalik("miktar") * x.Ondalik("birim_fiyat")), k.Ondalik("liste_toplam"));
         Assert.True(k.Ondalik("net_tutar") < eskiNet);
         Assert.Equal(k.Ondalik("net_tutar"), App.Db.DegerOndalik("SELECT SUM(`tutar`) FROM `taksit` WHERE `kayit_id` = ? AND `durum` <> 'iptal'", id));
+        Assert.Equal(k.Ondalik("net_tutar"), App.Db.DegerOndalik("SELECT SUM(`kalan`) FROM `taksit` WHERE `kayit_id` = ? AND `durum` <> 'iptal'", id)); // tahsilat yok
+
+        long tid = App.Db.DegerTam("SELECT `id` FROM `taksit` WHERE `kayit_id` = ? AND `durum` <> 'iptal' ORDER BY `sira_no` DESC LIMIT 1", id);
+        var yeniTutar = App.Bul("taksit", tid)!.Ondalik("tutar") + 50m;
+        App.Kaydet("taksit", new Kayit { ["tutar"] = yeniTutar }, tid, secenek: KaydetSecenek.SessizSecenek);
+        Assert.Equal(yeniTutar, App.Bul("taksit", tid)!.Ondalik("kalan"));
     }
 
     [Fact]
