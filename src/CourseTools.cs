@@ -228,8 +228,8 @@ public static class CourseTools
         var g = int.Parse(s[2], Inv);
         var toplam = (y * 12) + (a - 1) + ay;
         (y, a) = (toplam / 12, (toplam % 12) + 1);
-        var gun = DateTime.DaysInMonth(y, a);
-        return $"{y:0000}-{a:00}-{Math.Min(g, gun):00}";
+        var aySonGunu = DateTime.DaysInMonth(y, a);
+        return $"{y:0000}-{a:00}-{Math.Min(g, aySonGunu):00}";
     }
 
     public static int? Yas(string dogum, string? bugun = null)
@@ -630,7 +630,7 @@ public static class CourseTools
 
         if (Cevir.NullVeyaBos(d["taban_puan"]))
         {
-            d["taban_puan"] = lgs ? (object)200 : (object)100;
+            d["taban_puan"] = lgs ? 200 : 100;
         }
 
         if (d.Bos("net_katsayisi"))
@@ -714,7 +714,7 @@ public static class CourseTools
 
         var dosyaPuani = r["dosya_puani"];
         // A score from the file overrides the formula, for example base 100 + net 60 × 3.3333 =
-        // 299.99.
+        // 299.998, rounded to 300.00.
         r["tahmini_puan"] = !Cevir.NullVeyaBos(dosyaPuani)
             ? Cevir.Ondalik(dosyaPuani)
             : Yuvarla(deneme.Ondalik("taban_puan") + (r.Ondalik("toplam_net") * deneme.Ondalik("net_katsayisi")), 2);
@@ -781,7 +781,7 @@ public static class CourseTools
             }
 
             var subeId = r.Tam("sube_id");
-            var s = sira.TryGetValue(subeId, out var onceki2) ? onceki2 : (0, 0, null);
+            var s = sira.TryGetValue(subeId, out var mevcut) ? mevcut : (0, 0, null);
             s.Sira++;
             if (s.Eski != anahtar)
             {
@@ -1053,11 +1053,11 @@ public static class CourseTools
         {
             foreach (var o in liste)
             {
-                var on = o.Metin("ogrenci_no");
+                var ogrNo = o.Metin("ogrenci_no");
                 // Numbers match after normalisation, or by digits alone when at least 3 digits
                 // remain, so "2024-015" matches "2024015".
-                if (Norm(on) == no ||
-                    (noRakam.Length >= 3 && Regex.Replace(on, @"\D", string.Empty) == noRakam))
+                if (Norm(ogrNo) == no ||
+                    (noRakam.Length >= 3 && Regex.Replace(ogrNo, @"\D", string.Empty) == noRakam))
                 {
                     return (o.Id, "eslesti");
                 }
@@ -1107,21 +1107,21 @@ public static class CourseTools
             using var dok = JsonDocument.Parse(json);
             if (dok.RootElement.ValueKind == JsonValueKind.Object)
             {
-                foreach (var hedef in dok.RootElement.EnumerateObject())
+                foreach (var ozellik in dok.RootElement.EnumerateObject())
                 {
                     // Keys that are not numbers become 0 and then fail the question lookup, so
                     // they are dropped.
-                    sonuc.Add((Cevir.Tam(hedef.Name), (int)Cevir.Tam(hedef.Value.GetRawText())));
+                    sonuc.Add((Cevir.Tam(ozellik.Name), (int)Cevir.Tam(ozellik.Value.GetRawText())));
                 }
             }
             else if (dok.RootElement.ValueKind == JsonValueKind.Array)
             {
                 var i = 0;
-                foreach (var hedef in dok.RootElement.EnumerateArray())
+                foreach (var eleman in dok.RootElement.EnumerateArray())
                 {
                     // In the array form the key is the position, not a question id, so it matches
                     // a question only by chance.
-                    sonuc.Add((i++, (int)Cevir.Tam(hedef.GetRawText())));
+                    sonuc.Add((i++, (int)Cevir.Tam(eleman.GetRawText())));
                 }
             }
         }
@@ -1188,14 +1188,14 @@ public static class CourseTools
             }
         }
 
-        var sonuc2 = new OrderedDictionary<long, KazanimBasari>();
+        var basarilar = new OrderedDictionary<long, KazanimBasari>();
         foreach (var (kazanim, (soru, dogru)) in toplam)
         {
-            sonuc2[kazanim] = new KazanimBasari(soru, dogru,
+            basarilar[kazanim] = new KazanimBasari(soru, dogru,
                 Yuvarla((decimal)dogru / Math.Max(1, soru) * 100, 1));
         }
 
-        return sonuc2;
+        return basarilar;
     }
 
     public static string BasariSinifi(decimal basari, long soru) =>
@@ -1349,18 +1349,18 @@ public static class CourseTools
                 continue;
             }
 
-            var per = p.Metin("gecerlilik_baslangic");
-            var pit = p.Metin("gecerlilik_bitis");
-            var ob = o.Metin("gecerlilik_baslangic");
-            var oit = o.Metin("gecerlilik_bitis");
+            var pGecBas = p.Metin("gecerlilik_baslangic");
+            var pGecBit = p.Metin("gecerlilik_bitis");
+            var oGecBas = o.Metin("gecerlilik_baslangic");
+            var oGecBit = o.Metin("gecerlilik_bitis");
             // Validity dates are compared as ISO strings, and an empty bound is treated as
             // open-ended.
-            if (pit.Length > 0 && ob.Length > 0 && string.CompareOrdinal(pit, ob) < 0)
+            if (pGecBit.Length > 0 && oGecBas.Length > 0 && string.CompareOrdinal(pGecBit, oGecBas) < 0)
             {
                 continue;
             }
 
-            if (per.Length > 0 && oit.Length > 0 && string.CompareOrdinal(per, oit) > 0)
+            if (pGecBas.Length > 0 && oGecBit.Length > 0 && string.CompareOrdinal(pGecBas, oGecBit) > 0)
             {
                 continue;
             }
@@ -1612,7 +1612,7 @@ public static class CourseTools
             "SELECT k.`id` FROM `kayit` k JOIN `kurs_programi` p ON p.`id` = k.`kurs_programi_id` " +
             "WHERE k.`ogrenci_id` = ? AND k.`durum` IN ('aktif','donduruldu') AND p.`tur` IN ('grup_paket','bireysel_paket') ORDER BY k.`id` DESC LIMIT 1",
             ogrId);
-        return pk == 0 ? (long?)null : pk;
+        return pk == 0 ? null : pk;
     }
 
     // Oturum kaydedildikten sonra yoklamalar kayıtlara bağlanır, eşiği aşan
@@ -1667,7 +1667,7 @@ public static class CourseTools
 
     // Bir yoklama satırının paket hakkına etkisi.
     public static (int Hak, int Iptal, int Telafi, int Telafiden) HakKurali(
-        Kayit s, Kayit prog, long telafiLimitli)
+        Kayit s, Kayit prog, long telafiOlan)
     {
         var odurum = s.Metin("oturum_durum");
         // Lessons cancelled by the centre or the teacher never charge a credit and always count as
@@ -1698,7 +1698,7 @@ public static class CourseTools
             case "haber_verdi_iptal":
             {
                 var saat = s.Metin("baslangic_saat");
-                var iptal = Cevir.Tarih(s.Metin("tarih") + " " + (saat.Length > 0 ? saat : "00:00"));
+                var dersBaslangic = Cevir.Tarih(s.Metin("tarih") + " " + (saat.Length > 0 ? saat : "00:00"));
                 var bildirim = s.Bos("bildirim_zamani") ? null : Cevir.Tarih(s.Metin("bildirim_zamani"));
                 // A null iptal_bildirim_saat means 24 hours; an explicit 0 means any notice before
                 // the start qualifies.
@@ -1706,7 +1706,7 @@ public static class CourseTools
                 // Notice must arrive at least esik hours before the lesson start (24 when unset)
                 // and the package must still have make-up credit; otherwise the lesson is charged
                 // as attended, for example 1, 0, 0, 0.
-                return bildirim is not null && iptal is not null && (iptal.Value - bildirim.Value).TotalSeconds >= esik * 3600 && telafiLimitli < prog.Tam("telafi_hakki")
+                return bildirim is not null && dersBaslangic is not null && (dersBaslangic.Value - bildirim.Value).TotalSeconds >= esik * 3600 && telafiOlan < prog.Tam("telafi_hakki")
                     ? (0, 1, 1, 0)
                     : (1, 0, 0, 0);
             }
@@ -1736,11 +1736,11 @@ public static class CourseTools
             // The running telafiOlan count is passed in so a notified cancellation only turns into
             // a make-up while earlier rows, taken in date order, have not yet used up
             // telafi_hakki; reordering the query changes which cancellations consume credit.
-            var (hak, iptl, tols, tolsden) = paket ? HakKurali(s, prog!, telafiOlan) : (0, 0, 0, 0);
+            var (hak, iptl, telafi, telafiden) = paket ? HakKurali(s, prog!, telafiOlan) : (0, 0, 0, 0);
             kullan += hak;
             iptal += iptl;
-            telafiOlan += tols;
-            telafiKul += tolsden;
+            telafiOlan += telafi;
+            telafiKul += telafiden;
             // telafi_olustu is stored from the second element (the cancellation flag), not from
             // the make-up flag, so kurum and teacher cancellations and "izinli" rows all mark it.
             if (s.Tam("hak_dustu") != hak || s.Tam("telafi_olustu") != iptl)
