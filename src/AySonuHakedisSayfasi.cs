@@ -50,10 +50,10 @@ public static class AySonuHakedisSayfasi
 
         // Dönem seçimi: son 12 ay.
         var donemler = new List<SecimOgesi>();
-        DateTime simdi = Saat.Bugun.AddDays(1 - Saat.Bugun.Day);
+        DateTime buAyBasi = Saat.Bugun.AddDays(1 - Saat.Bugun.Day);
         for (int i = 0; i < 12; i++)
         {
-            DateTime d = simdi.AddMonths(-i);
+            DateTime d = buAyBasi.AddMonths(-i);
             donemler.Add(new SecimOgesi(d.ToString("yyyy-MM", CourseTools.Inv), ValueFormatter.AyAdi(d.Month) + " " + d.Year.ToString(CourseTools.Inv)));
         }
         // A period older than the last 12 months is appended so the selector can still show the
@@ -92,13 +92,13 @@ public static class AySonuHakedisSayfasi
         decimal toplam = 0;
         foreach (Satir q in satirlar)
         {
-            decimal grup = 0, etut = 0, ornek = 0;
+            decimal grup = 0, etut = 0, dersUcreti = 0;
             int bireysel = 0;
             foreach (Kayit k in q.Kalemler)
             {
                 // Each line is rounded to 2 decimals before summing, e.g. 1.333 h × 150 = 199.95,
                 // so the preview total matches line-by-line rounding.
-                ornek += CourseTools.Yuvarla(k.Ondalik("sure_saat") * k.Ondalik("birim_ucret"), 2);
+                dersUcreti += CourseTools.Yuvarla(k.Ondalik("sure_saat") * k.Ondalik("birim_ucret"), 2);
                 // Any type other than etut or bireysel counts as group hours; private lessons
                 // count items, not hours.
                 if (k.Metin("tur") == "etut")
@@ -115,9 +115,9 @@ public static class AySonuHakedisSayfasi
                 }
             }
             // An existing record's stored total wins over the live preview, so the Toplam column
-            // shows what was saved, not the recomputed ornek plus fixed salary; new lessons added
+            // shows what was saved, not the recomputed dersUcreti plus fixed salary; new lessons added
             // after the record was created do not change it.
-            decimal hakedis = q.Mevcut?.Ondalik("toplam_hakedis") ?? ornek + q.Sabit;
+            decimal hakedis = q.Mevcut?.Ondalik("toplam_hakedis") ?? dersUcreti + q.Sabit;
             toplam += hakedis;
 
             UIElement durum;
@@ -162,7 +162,7 @@ public static class AySonuHakedisSayfasi
                 ValueFormatter.SayiKisa(etut, 2),
                 bireysel.ToString(CourseTools.Inv),
                 ValueFormatter.ParaBicim(q.Sabit),
-                ValueFormatter.ParaBicim(ornek),
+                ValueFormatter.ParaBicim(dersUcreti),
                 UiFactory.Kalin(ValueFormatter.ParaBicim(hakedis)),
                 durum
             });
@@ -190,12 +190,12 @@ public static class AySonuHakedisSayfasi
             null, "Toplam", null, null, null, null, null, null, ValueFormatter.ParaBicim(toplam), null
         });
 
-        var ders = CourseTools.AyarTam(app, "ders_saati_dk", 40);
+        var dersDk = CourseTools.AyarTam(app, "ders_saati_dk", 40);
 
         return new SayfaIcerigi(UiFactory.Dikey(16,
                 donemSecim,
                 UiFactory.Kart(UiFactory.GenisTablo(tablo, 1080), donemEtiket + " önizleme", olustur),
-                UiFactory.Ipucu("Ders saati = oturum süresi / " + ders + " dk. " +
+                UiFactory.Ipucu("Ders saati = oturum süresi / " + dersDk + " dk. " +
                          "Bireysel paket derslerinde prim usulü öğretmene (kurs net ücreti ÷ paket hakkı) × " +
                          "prim oranı ödenir; habersiz gelmeyip hakkı düşen derste ödeme ayara bağlıdır. " +
                          "Öğretmen iptal ettiği dersler ödenmez. Brüt–net bordro hesaplanmaz; " +

@@ -42,16 +42,16 @@ public static class DenemeIceAktarSayfasi
                 "İçe aktarma ve analiz için bir deneme sınavı seçin.", "hedef")));
 
         var anahtar = CourseTools.Anahtar(app, deneme.Id);
-        string arabicim = deneme.Metin("aktarma_bicimi").Length > 0 ? deneme.Metin("aktarma_bicimi") : "csv";
+        string kayitliBicim = deneme.Metin("aktarma_bicimi").Length > 0 ? deneme.Metin("aktarma_bicimi") : "csv";
         // A format passed in the parameters overrides the one stored on the exam; anything other
         // than "csv" or "txt" falls back to "csv".
-        string bicim = CourseTools.Metin(b.Al("bicim")) is { Length: > 0 } isBicim ? isBicim : arabicim;
+        string bicim = CourseTools.Metin(b.Al("bicim")) is { Length: > 0 } verilenBicim ? verilenBicim : kayitliBicim;
         if (bicim != "csv" && bicim != "txt") bicim = "csv";
         // The stored template is used only when the active format equals the stored format,
         // because a csv template (column order) does not fit txt (start column,length) and the
         // reverse. Otherwise a default sized to the answer key is built.
-        string sablon = CourseTools.Metin(b.Al("sablon")) is { Length: > 0 } isSab ? isSab
-            : (arabicim == bicim && deneme.Metin("ice_aktarma_sablonu").Length > 0
+        string sablon = CourseTools.Metin(b.Al("sablon")) is { Length: > 0 } verilenSablon ? verilenSablon
+            : (kayitliBicim == bicim && deneme.Metin("ice_aktarma_sablonu").Length > 0
                 ? deneme.Metin("ice_aktarma_sablonu") : CourseTools.VarsayilanSablon(bicim, anahtar.Count));
         string icerik = b.Al("icerik") ?? string.Empty;
 
@@ -222,16 +222,16 @@ public static class DenemeIceAktarSayfasi
             if (anahtar.Count == 0)
             { app.Bildir("hata", "Önce denemenin cevap anahtarını (soru, doğru cevap, kazanım) girin."); return; }
             string fmt = bicimSec.SeciliDeger == "txt" ? "txt" : "csv";
-            string tel = CourseTools.Metin(sablonKutu.Deger) is { Length: > 0 } s1 ? s1 : CourseTools.VarsayilanSablon(fmt, anahtar.Count);
+            string secilenSablon = CourseTools.Metin(sablonKutu.Deger) is { Length: > 0 } s1 ? s1 : CourseTools.VarsayilanSablon(fmt, anahtar.Count);
             string ic = icerikKutu.Deger ?? string.Empty;
             // The file is parsed once here only to reject empty or unreadable input before the
             // content is moved into page parameters; the preview parses it again.
-            if (CourseTools.Ayristir(ic, fmt, tel).Count == 0)
+            if (CourseTools.Ayristir(ic, fmt, secilenSablon).Count == 0)
             { app.Bildir("uyari", "Dosyada okunabilir satır bulunamadı. Biçimi ve kolon şablonunu kontrol edin."); return; }
             b.Parametreler.Clear();
             b.Parametreler["deneme"] = deneme.Id.ToString(CourseTools.Inv);
             b.Parametreler["bicim"] = fmt;
-            b.Parametreler["sablon"] = tel;
+            b.Parametreler["sablon"] = secilenSablon;
             // The whole pasted or loaded file travels as a page parameter so the preview page can
             // re-parse it after Yenile.
             b.Parametreler["icerik"] = ic;
@@ -286,23 +286,23 @@ public static class DenemeIceAktarSayfasi
         {
             // If a subject appears more than once in the result's items, the last item's net is
             // shown.
-            var bd = app.Kalemler("deneme_sonuc", d.Id).GroupBy(k => k.Metin("ders"))
-                .ToDictionary(g => g.Key, g => (object)g.Last()["net"]);
+            var dersNetleri = app.Kalemler("deneme_sonuc", d.Id).GroupBy(k => k.Metin("ders"))
+                .ToDictionary(g => g.Key, g => g.Last()["net"]);
             var fark = d["onceki_net_farki"];
-            var ack = new List<object?>
+            var hucreler = new List<object?>
             {
                 d.Metin("kurum_sira"),
                 app.GorunumAdi("ogrenci", d.Tam("ogrenci_id")),
                 d.Bos("sube_id") ? "—" : app.GorunumAdi("sube", d.Tam("sube_id"))
             };
-            ack.AddRange(dersler.Select(ad => bd.TryGetValue(ad, out var nv) ? ValueFormatter.SayiKisa(nv, 2) : "—"));
-            ack.Add(UiFactory.Kalin(ValueFormatter.SayiKisa(d["toplam_net"], 2)));
-            ack.Add(ValueFormatter.SayiKisa(d["tahmini_puan"], 2));
+            hucreler.AddRange(dersler.Select(ad => dersNetleri.TryGetValue(ad, out var nv) ? ValueFormatter.SayiKisa(nv, 2) : "—"));
+            hucreler.Add(UiFactory.Kalin(ValueFormatter.SayiKisa(d["toplam_net"], 2)));
+            hucreler.Add(ValueFormatter.SayiKisa(d["tahmini_puan"], 2));
             // Positive differences get a "+" sign; zero shows green with no sign, negative shows
             // red.
-            ack.Add(fark != null ? UiFactory.Rozet((Cevir.Ondalik(fark) > 0 ? "+" : "") + ValueFormatter.SayiKisa(fark, 2),
+            hucreler.Add(fark != null ? UiFactory.Rozet((Cevir.Ondalik(fark) > 0 ? "+" : "") + ValueFormatter.SayiKisa(fark, 2),
                 Cevir.Ondalik(fark) >= 0 ? "yesil" : "kirmizi", true) : "—");
-            siralamaRows.Add(ack.ToArray());
+            siralamaRows.Add(hucreler.ToArray());
         }
         var siralamaSutun = new List<TabloSutunu>
         {
@@ -339,12 +339,12 @@ public static class DenemeIceAktarSayfasi
                 satir[sube] = (hucre.Item1 + 1, hucre.Item2 + (dogru == 1 ? 1 : 0));
             }
             // Hangi şıkkın yanlış işaretlendiği (cevap dizisinden) — soru bazında analiz kartı.
-            string ch = sonuc.Metin("cevap_dizisi").ToUpperInvariant();
+            string cevaplar = sonuc.Metin("cevap_dizisi").ToUpperInvariant();
             // Answer positions follow the answer key's row order, so character i of the answer
             // string belongs to anahtar[i]. A short string counts its missing positions as blank.
             for (int i = 0; i < anahtar.Count; i++)
             {
-                char c = i < ch.Length ? ch[i] : ' ';
+                char c = i < cevaplar.Length ? cevaplar[i] : ' ';
                 // Only A–E marks that differ from the correct answer are counted; blanks and other
                 // characters are not wrong picks.
                 if (!"ABCDE".Contains(c) || c.ToString() == anahtar[i].Metin("dogru_cevap")) continue;

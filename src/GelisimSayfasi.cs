@@ -55,12 +55,12 @@ public static class GelisimSayfasi
         // yields one exam instead of an empty LIMIT 0 query.
         int n = Math.Max(1, (int)AyarTam(app, "analiz_deneme_sayisi", 5));
         r.N = n;
-        long uid = ogr.Id;
-        long? sube = OgrenciSubesi(app, uid);
+        long ogrId = ogr.Id;
+        long? sube = OgrenciSubesi(app, ogrId);
         var sonuclar = app.Db.Satirlar(
             "SELECT r.*, d.`ad` AS `deneme_ad`, d.`tarih` AS `deneme_tarih`, d.`ortalama_net` AS `kurum_ort`, " +
             "d.`katilan_sayisi` FROM `deneme_sonuc` r JOIN `deneme_sinavi` d ON d.`id` = r.`deneme_sinavi_id` " +
-            "WHERE r.`ogrenci_id` = ? ORDER BY d.`tarih` DESC, d.`id` DESC LIMIT " + n, uid);
+            "WHERE r.`ogrenci_id` = ? ORDER BY d.`tarih` DESC, d.`id` DESC LIMIT " + n, ogrId);
         // The query takes the newest n exams so that LIMIT keeps the most recent ones; reversing
         // puts them oldest first, so the chart and table read left to right in time and the last
         // item is the latest exam.
@@ -123,7 +123,7 @@ public static class GelisimSayfasi
         }
 
         // Kazanım başarısı — son n denemenin birleşimi.
-        var basari = KazanimBasarisi(app, uid, n);
+        var basari = KazanimBasarisi(app, ogrId, n);
         var kazanimlar = new Dictionary<long, Kayit>();
         // With no success data the lookup is skipped, so no query with an empty id list is issued.
         if (basari.Count > 0)
@@ -162,7 +162,7 @@ public static class GelisimSayfasi
         }
 
         // Devam durumu.
-        var dv = DevamOzetiAl(app, uid);
+        var dv = DevamOzetiAl(app, ogrId);
         // Attended includes make-up lessons and excused includes notified cancellations; the
         // trailing separator is there because the rate is appended after it in bold.
         r.Devam = "Toplam " + dv.Toplam + " ders · geldi " + (dv["geldi"] + dv["telafi_geldi"]) +
@@ -344,16 +344,16 @@ public static class GelisimSayfasi
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
-        long uid = Sayi(b, "ogrenci");
+        long ogrId = Sayi(b, "ogrenci");
         // When the page is opened for a student record, its id parameter is used in place of the
         // missing student parameter.
-        if (uid == 0 && Metin(b.Al("v")) == "ogrenci")
+        if (ogrId == 0 && Metin(b.Al("v")) == "ogrenci")
         {
-            uid = Sayi(b, "id");
+            ogrId = Sayi(b, "id");
         }
 
         long secili_sube = Sayi(b, "sube");
-        var ogr = uid == 0 ? null : app.Bul("ogrenci", uid);
+        var ogr = ogrId == 0 ? null : app.Bul("ogrenci", ogrId);
         bool yetkili = Yetkili(app) || app.Kimlik.Rol == "rehber";
 
         var ogrSec = UiFactory.Secim(null, app.Listele("ogrenci", new Kosul { ["durum"] = new[] { "kayitli", "donduruldu" } }, "ad ASC, soyad ASC", 2000)
@@ -446,8 +446,8 @@ public static class GelisimSayfasi
                 var s = app.Db.Satir("SELECT r.`toplam_net`, r.`onceki_net_farki`, r.`sube_sira` FROM `deneme_sonuc` r " +
                     "JOIN `deneme_sinavi` d ON d.`id` = r.`deneme_sinavi_id` WHERE r.`ogrenci_id` = ? " +
                     "ORDER BY d.`tarih` DESC LIMIT 1", o.Id);
-                // The weakness count here uses the helper's default exam range, not the n used in
-                // the single report.
+                // The weakness count uses the helper's default exam range, which reads the same
+                // analiz_deneme_sayisi setting as n in the single report.
                 int zayif = KazanimBasarisi(app, o.Id).Values.Count(x => BasariSinifi(x.Basari, x.Soru) == "zayif");
                 var dv = DevamOzetiAl(app, o.Id);
                 satirlar.Add([

@@ -93,7 +93,7 @@ public static class HizliYoklamaSayfasi
     static object Oturum(Uygulama app, SayfaBaglami b, string tarih, Kayit? oturum, Kayit? program, bool ogretmen)
     {
         // Range for the late-minutes field: 1 to 180 minutes.
-        var adw = 1; var adx = 180; // varsayılan gecikme aralığı, dk
+        var gecMin = 1; var gecMax = 180; // varsayılan gecikme aralığı, dk
         var d = oturum ?? program!;
         var tur = d.Metin("tur").Length > 0 ? d.Metin("tur") : "grup";
         var siralar = OturumOgrencileri(app, oturum, program);
@@ -118,21 +118,21 @@ public static class HizliYoklamaSayfasi
         var liste = new StackPanel();
         foreach (var s in siralar)
         {
-            var ad = s.Ogrenci;
+            var ogrenci = s.Ogrenci;
             var kayit = s.Kayit;
-            var yok = s.Yoklama;
+            var yoklama = s.Yoklama;
             // With no saved row the default is "geldi", or "telafi_geldi" for a make-up lesson,
             // matching the default shown on the card header.
-            var durum = yok?.MetinVeyaNull("durum") ?? (tur == "telafi" ? "telafi_geldi" : "geldi");
-            var zaman = yok is not null && !yok.Bos("bildirim_zamani") ? Metin(yok["bildirim_zamani"]) : string.Empty;
+            var durum = yoklama?.MetinVeyaNull("durum") ?? (tur == "telafi" ? "telafi_geldi" : "geldi");
+            var zaman = yoklama is not null && !yoklama.Bos("bildirim_zamani") ? Metin(yoklama["bildirim_zamani"]) : string.Empty;
             // Keeps the "yyyy-MM-dd HH:mm" part, e.g. "2024-03-05 14:30:00" becomes "2024-03-05
             // 14:30", dropping seconds.
             if (zaman.Length > 16) zaman = zaman[..16];
-            var g = new OgrenciGirdisi { OgrenciId = ad.Id, KayitId = kayit?.Id, Durum = durum,
-                Gec = Us.Sayi("Geç (dk)", yok is null || yok.Bos("gec_dk") ? null : yok.Tam("gec_dk"), 0, min: adw, max: adx),
+            var g = new OgrenciGirdisi { OgrenciId = ogrenci.Id, KayitId = kayit?.Id, Durum = durum,
+                Gec = Us.Sayi("Geç (dk)", yoklama is null || yoklama.Bos("gec_dk") ? null : yoklama.Tam("gec_dk"), 0, min: gecMin, max: gecMax),
                 Bildirim = Us.Metin("Haber verme zamanı", zaman, "gg.aa.yyyy ss:dd"),
-                Not = Us.Metin("Not", yok?.Metin("aciklama")),
-                VeliyeBildirildi = yok?.Tam("veliye_bildirildi") ?? 0 };
+                Not = Us.Metin("Not", yoklama?.Metin("aciklama")),
+                VeliyeBildirildi = yoklama?.Tam("veliye_bildirildi") ?? 0 };
             g.Gec.Width = 100; g.Bildirim.Width = 170; g.Not.Width = 220;
             girdiler.Add(g);
             var rozetler = new List<UIElement>();
@@ -150,7 +150,7 @@ public static class HizliYoklamaSayfasi
             var radyo = new System.Windows.Controls.WrapPanel();
             // A GUID is added so the radio group name is unique per row and per render; names
             // shared by rows would make the buttons of different students uncheck one another.
-            var grup = "y" + ad.Id.ToString(Inv) + "_" + Guid.NewGuid().ToString("N");
+            var grup = "y" + ogrenci.Id.ToString(Inv) + "_" + Guid.NewGuid().ToString("N");
             foreach (var (anahtar, etiket) in Yoklama)
             {
                 // The make-up option is offered only in make-up lessons, or when a row already
@@ -169,22 +169,22 @@ public static class HizliYoklamaSayfasi
             var ek = KrArayuz.Sarmal(g.Gec, g.Bildirim, g.Not);
             // The extra fields start open only when a saved row already has late minutes, a notice
             // time or a note.
-            ek.Visibility = yok is not null && (!yok.Bos("gec_dk") || zaman.Length > 0 || !yok.Bos("aciklama")) ? Visibility.Visible : Visibility.Collapsed;
-            var anahtarl = Us.Baglanti("Geç dk / haber verme / not", () => ek.Visibility = ek.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible);
-            anahtarl.HorizontalAlignment = HorizontalAlignment.Left;
+            ek.Visibility = yoklama is not null && (!yoklama.Bos("gec_dk") || zaman.Length > 0 || !yoklama.Bos("aciklama")) ? Visibility.Visible : Visibility.Collapsed;
+            var ekAc = Us.Baglanti("Geç dk / haber verme / not", () => ek.Visibility = ek.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible);
+            ekAc.HorizontalAlignment = HorizontalAlignment.Left;
             var sol = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            sol.Children.Add(Us.Yazi(ad.Metin("ad") + " " + ad.Metin("soyad"), false, 13, true));
+            sol.Children.Add(Us.Yazi(ogrenci.Metin("ad") + " " + ogrenci.Metin("soyad"), false, 13, true));
             if (rozetler.Count > 0) sol.Children.Add(KrArayuz.Sarmal(rozetler.ToArray()));
             var satir = new Grid { Margin = new Thickness(0, 0, 0, 10) };
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(44) });
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 160 });
             satir.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var av = Us.Avatar(ad.Metin("ad") + " " + ad.Metin("soyad"), 34, "ana");
+            var av = Us.Avatar(ogrenci.Metin("ad") + " " + ogrenci.Metin("soyad"), 34, "ana");
             av.VerticalAlignment = VerticalAlignment.Top;
             satir.Children.Add(av);
             Grid.SetColumn(sol, 1); satir.Children.Add(sol);
             Grid.SetColumn(kap, 2); kap.VerticalAlignment = VerticalAlignment.Top; satir.Children.Add(kap);
-            var govde = Us.Dikey(6, anahtarl, ek);
+            var govde = Us.Dikey(6, ekAc, ek);
             govde.Margin = new Thickness(44, 6, 0, 0);
             Grid.SetRow(govde, 1); Grid.SetColumnSpan(govde, 3);
             satir.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -274,10 +274,10 @@ public static class HizliYoklamaSayfasi
         // Editing an existing session starts from an empty record so only the fields set below are
         // written; a new session is first built from the programme row for this date.
         var o = oturum is not null ? new Kayit() : ProgramdanOturum(program!, tarih);
-        var dorum = Metin(oturumDurum);
+        var secilenDurum = Metin(oturumDurum);
         // Any status outside the three offered choices falls back to "yapildi", so a stale or
         // tampered selection can never store an unknown lesson state.
-        o["durum"] = dorum is "yapildi" or "iptal_kurum" or "iptal_ogretmen" ? dorum : "yapildi";
+        o["durum"] = secilenDurum is "yapildi" or "iptal_kurum" or "iptal_ogretmen" ? secilenDurum : "yapildi";
         o["islenen_konu"] = Metin(konu) is { Length: > 0 } konuDeger ? konuDeger : null;
         var kazId = Cevir.Tam(Metin(kazanimId));
         o["kazanim_id"] = kazId == 0 ? null : kazId;
@@ -317,10 +317,10 @@ public static class HizliYoklamaSayfasi
 
         // Absence notifications are prepared only when the lesson was held; a cancelled lesson
         // yields 0 and only the cancellation message is shown.
-        var bek = o.Metin("durum") == "yapildi" ? DevamsizlikBildirimleri(app, id) : 0;
+        var hazirlanan = o.Metin("durum") == "yapildi" ? DevamsizlikBildirimleri(app, id) : 0;
         var ardisik = ArdisikDevamsizlar(app, id);
         app.Bildir("basari", (o.Metin("durum") == "yapildi" ? "Yoklama kaydedildi." : "Ders iptal olarak işlendi; öğrencilere telafi hakkı yazıldı.")
-            + (bek > 0 ? " " + bek + " öğrencinin velisi için bildirim hazırlandı." : ""));
+            + (hazirlanan > 0 ? " " + hazirlanan + " öğrencinin velisi için bildirim hazırlandı." : ""));
         if (ardisik.Count > 0) app.Bildir("uyari", "Ardışık 2 derse gelmeyen: " + string.Join(", ", ardisik) + ". Rehber öğretmene bildirin.");
         KayitIslemleri.Duyur("ders_oturum", id);
         // Navigating with the saved id reopens this same session, so a first save that created the

@@ -14,7 +14,7 @@ using CY.Veri;
 namespace KursRota;
 
 /// <summary>
-/// Genel arayüz parçaları (ALMERO.Arayuz kitaplığı) + KursRota'ya özel özet/kontrol bileşenleri. Tüm pano,
+/// Genel arayüz parçaları (CY.Arayuz kitaplığı) + KursRota'ya özel özet/kontrol bileşenleri. Tüm pano,
 /// özet, sayaç ve rozet kuralları tek yerden geçer.
 /// </summary>
 public static class KrArayuz
@@ -56,8 +56,8 @@ public static class KrArayuz
         var sayac = new List<UIElement>();
         if (CourseTools.ParaGorur(app))
         {
-            // The second debt call passes true and its result drives the "Geciken" card; red only
-            // when positive.
+            // The call that passes true (overdue only) drives the "Geciken" card; red only when
+            // positive.
             var gecikmis = CourseTools.VeliBorc(app, k.Id, true);
             sayac.Add(UiFactory.Istatistik("Açık borç", ValueFormatter.ParaBicim(CourseTools.VeliBorc(app, k.Id)), "cuzdan", "mavi"));
             sayac.Add(UiFactory.Istatistik("Geciken", ValueFormatter.ParaBicim(gecikmis), "uyari", gecikmis > 0 ? "kirmizi" : "yesil"));
@@ -127,7 +127,7 @@ public static class KrArayuz
         var bloklar = new List<UIElement>();
         if (k.Metin("durum") == "onay_bekliyor")
             bloklar.Add(UiFactory.Uyari("Bu kayıttaki indirim (%" + ValueFormatter.SayiKisa(k["indirim_orani"], 4) + ") ya da burs (%" + ValueFormatter.SayiKisa(k["burs_orani"], 4) + ") sekreter yetkisini aşıyor. Yönetici kaydı düzenleyip durumu \"Etkin\" yapınca ödeme planı oluşur."));
-        // Otomatik indirimler: gözden kaçmasın — 7 gün içindeki aktif kayıtta uygulanmamışları öner. Geçmiş kayıtlara asılmaz.
+        // Otomatik indirimler: gözden kaçmasın — 7 gün içindeki aktif ya da onay bekleyen kayıtta uygulanmamışları öner. Geçmiş kayıtlara asılmaz.
         var uygulanan = CourseTools.Liste(k["indirim_turleri"]);
         // An automatic discount is suggested only when its key is not already in the applied
         // discount list.

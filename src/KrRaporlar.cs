@@ -10,7 +10,7 @@ using static KursRota.CourseTools;
 
 namespace KursRota;
 
-/// <summary>DETAYLI-REHBER dört temel rapor (geciken, devamsızlık, paket, MEBBİS) ve haftalık program.</summary>
+/// <summary>Dört temel rapor (geciken, devamsızlık, paket, MEBBİS) ve haftalık program.</summary>
 public static class KrRaporlar
 {
     private static string Id(long id) => id.ToString(CourseTools.Inv);
@@ -111,25 +111,25 @@ public static class KrRaporlar
         // The parameter is added only when the placeholder is added, which keeps the ? count and
         // the parameter count equal.
         if (sid != 0) { sql += " AND o.`sube_id` = ?"; pr.Add(sid); }
-        var x = new OrderedDictionary<long, Dictionary<string, long>>();
+        var sayaclar = new OrderedDictionary<long, Dictionary<string, long>>();
         foreach (var y in app.Db.Satirlar(sql + " ORDER BY o.`tarih` ASC, o.`baslangic_saat` ASC", pr.ToArray()))
         {
             // Each student's counter starts with "toplam" at 0; other status keys appear only once
             // they are seen, so the reads go through default-to-0 helpers.
-            if (!x.TryGetValue(y.Tam("ogrenci_id"), out var Counts)) x[y.Tam("ogrenci_id")] = Counts = new() { ["toplam"] = 0 };
-            long V(string a) => Counts.TryGetValue(a, out var v) ? v : 0;
-            Counts["toplam"] = V("toplam") + 1;
-            Counts[y.Metin("durum")] = V(y.Metin("durum")) + 1;
+            if (!sayaclar.TryGetValue(y.Tam("ogrenci_id"), out var sayac)) sayaclar[y.Tam("ogrenci_id")] = sayac = new() { ["toplam"] = 0 };
+            long V(string a) => sayac.TryGetValue(a, out var v) ? v : 0;
+            sayac["toplam"] = V("toplam") + 1;
+            sayac[y.Metin("durum")] = V(y.Metin("durum")) + 1;
             if (y.Metin("durum") == "gelmedi")
             {
                 // "seri" is the current run of missed lessons and "ardisik" is the longest run so
                 // far. This depends on the query's date/start-time order; for example, missed,
                 // missed, attended, missed gives ardisik 2.
-                Counts["seri"] = V("seri") + 1;
-                Counts["ardisik"] = Math.Max(V("ardisik"), Counts["seri"]);
-                if (y.Tam("veliye_bildirildi") != 1) Counts["bildirilmedi"] = V("bildirilmedi") + 1;
+                sayac["seri"] = V("seri") + 1;
+                sayac["ardisik"] = Math.Max(V("ardisik"), sayac["seri"]);
+                if (y.Tam("veliye_bildirildi") != 1) sayac["bildirilmedi"] = V("bildirilmedi") + 1;
             }
-            else Counts["seri"] = 0;
+            else sayac["seri"] = 0;
         }
         var basT = UiFactory.Tarih(null, Cevir.Tarih(bas)); basT.Width = 150;
         var bitT = UiFactory.Tarih(null, Cevir.Tarih(bit)); bitT.Width = 150;
@@ -140,7 +140,7 @@ public static class KrRaporlar
         // The absence rate is absent / total, and the divisor is floored at 1 so it never divides
         // by zero. Students with the highest rate come first, and sirali keeps that order for the
         // row-click lookup.
-        var sirali = x.OrderByDescending(kv => (decimal)CountOf(kv.Value, "gelmedi") / Math.Max(1L, CountOf(kv.Value, "toplam"))).ToList();
+        var sirali = sayaclar.OrderByDescending(kv => (decimal)CountOf(kv.Value, "gelmedi") / Math.Max(1L, CountOf(kv.Value, "toplam"))).ToList();
         var liste = sirali.Select(kv =>
         {
             var h = kv.Value;
@@ -159,7 +159,7 @@ public static class KrRaporlar
         static long CountOf(Dictionary<string, long> x, string a) => x.TryGetValue(a, out var v) ? v : 0;
     }
 
-    /// <summary>Paket ders raporu (sekmeli-rapor) — hak durumu, telafi bakiyesi, yenileme adayı.</summary>
+    /// <summary>Paket ders raporu — hak durumu, telafi bakiyesi, yenileme adayı.</summary>
     public static object Paket(Uygulama app, SayfaBaglami b)
     {
         var bugun = ValueFormatter.Bugun();
@@ -188,7 +188,7 @@ public static class KrRaporlar
             UiFactory.Ipucu("Kalan hakkı 2 ve altına inen ya da geçerliliği 7 gün içinde dolacak paketler \"Yenileme\" olarak işaretlenir."));
     }
 
-    /// <summary>MEBBİS (DETAYLI-REHBER): MEB onaylı kayıtlar — girilmemiş / izin bilgisi eksik. API yoktur; tam liste elle giriş için.</summary>
+    /// <summary>MEBBİS: MEB onaylı kayıtlar — girilmemiş / izin bilgisi eksik. API yoktur; tam liste elle giriş için.</summary>
     public static object Mebbis(Uygulama app, SayfaBaglami b)
     {
         // Threshold in days for flagging registrations that have waited too long, read from
@@ -231,7 +231,7 @@ public static class KrRaporlar
                 // record.
                 personeller.Add(p);
                 izinli.Add(new object?[] { p.Metin("ad_soyad"), p.Metin("calisma_izni_no"), ValueFormatter.TarihBicim(bit),
-                    kalan is { } k and < 0 ? UiFactory.Rozet("Süresi doldu", "kirmizi") : kalan is null ? UiFactory.Rozet("İzin bilgisi yok", "kirmizi") : UiFactory.Rozet(kalan + " gün kaldı", kalan <= 30 ? "turuncu" : "sari") });
+                    kalan is < 0 ? UiFactory.Rozet("Süresi doldu", "kirmizi") : kalan is null ? UiFactory.Rozet("İzin bilgisi yok", "kirmizi") : UiFactory.Rozet(kalan + " gün kaldı", kalan <= 30 ? "turuncu" : "sari") });
             }
         }
         kutular.Add(UiFactory.Kart(UiFactory.Tablo(new[] { new TabloSutunu("Öğretmen", false, "2*"), new TabloSutunu("Çalışma izni no", false, "1.2*"), new TabloSutunu("Bitiş"), new TabloSutunu("Durum") }, izinli,
@@ -273,7 +273,7 @@ public static class KrRaporlar
         var secFiltre = new Dictionary<string, long> { ["sube_id"] = sid, ["personel_id"] = pid, ["derslik_id"] = did };
         var k = new Kosul { ["aktif"] = 1 };
         // Only non-zero filters become conditions, so 0 means no filter; -1 still applies.
-        foreach (var (alan, def) in secFiltre) if (def != 0) k[alan] = def;
+        foreach (var (alan, deger) in secFiltre) if (deger != 0) k[alan] = deger;
         var sube = UiFactory.Secim(null, Secenekler(app, "sube", "kod"), sid != 0 ? Id(sid) : null, "Tüm şubeler");
         // pid > 0 keeps the -1 sentinel from selecting an item in the dropdown.
         var TeacherFilter = UiFactory.Secim(null, Secenekler(app, "personel", "ad_soyad"), pid > 0 ? Id(pid) : null, "Tüm öğretmenler");
@@ -286,7 +286,7 @@ public static class KrRaporlar
         // Start times are sorted with ordinal string order, which matches time order only if the
         // times are stored zero-padded, such as "09:00".
         var saatler = new SortedDictionary<string, Dictionary<string, List<Kayit>>>(StringComparer.Ordinal);
-        var ogrRenk = new Dictionary<long, string>();
+        var ogretmenRenk = new Dictionary<long, string>();
         foreach (var s in satirlar)
         {
             if (!saatler.TryGetValue(s.Metin("baslangic_saat"), out var gunler)) saatler[s.Metin("baslangic_saat")] = gunler = new();
@@ -294,8 +294,8 @@ public static class KrRaporlar
             l.Add(s);
             // Her satir, ogretmeninin renginde cizilir.
             var perId = s.Tam("personel_id");
-            if (!ogrRenk.ContainsKey(perId))
-                ogrRenk[perId] = app.Db.DegerMetin("SELECT `renk` FROM `personel` WHERE `id` = ?", perId) is { Length: > 0 } r ? r : "#64748b";
+            if (!ogretmenRenk.ContainsKey(perId))
+                ogretmenRenk[perId] = app.Db.DegerMetin("SELECT `renk` FROM `personel` WHERE `id` = ?", perId) is { Length: > 0 } r ? r : "#64748b";
         }
         if (saatler.Count == 0)
             return UiFactory.Dikey(16, kutu, UiFactory.Kart(UiFactory.Bos("Seçime uyan program satırı yok.", "takvim")));
@@ -322,17 +322,17 @@ public static class KrRaporlar
                 var kolon = new StackPanel();
                 foreach (var s in gunler.TryGetValue(anahtar, out var l) ? l : [])
                 {
-                    var kayan = !s.Bos("sube_id") ? app.GorunumAdi("sube", s.Tam("sube_id")) : (!s.Bos("ogrenci_id") ? app.GorunumAdi("ogrenci", s.Tam("ogrenci_id")) : "");
+                    var kim = !s.Bos("sube_id") ? app.GorunumAdi("sube", s.Tam("sube_id")) : (!s.Bos("ogrenci_id") ? app.GorunumAdi("ogrenci", s.Tam("ogrenci_id")) : "");
                     var ders = new StackPanel();
                     var ba = UiFactory.ZenginYazi(
                         (CourseTools.DersAdi(s.Metin("ders_adi")), true),
-                        " " + kayan);
+                        " " + kim);
                     ba.TextWrapping = TextWrapping.Wrap;
                     ders.Children.Add(ba);
-                    var no = UiFactory.Yazi(s.Metin("baslangic_saat") + "–" + s.Metin("bitis_saat") + " · " + app.GorunumAdi("personel", s.Tam("personel_id"))
+                    var ayrinti = UiFactory.Yazi(s.Metin("baslangic_saat") + "–" + s.Metin("bitis_saat") + " · " + app.GorunumAdi("personel", s.Tam("personel_id"))
                         + (!s.Bos("derslik_id") ? " · " + app.GorunumAdi("derslik", s.Tam("derslik_id")) : ""), true, 11, false, true);
-                    ders.Children.Add(no);
-                    var kutu2 = new Border { Child = ders, Padding = new Thickness(7, 4, 6, 4), Margin = new Thickness(0, 0, 0, 4), BorderThickness = new Thickness(4, 0, 0, 0), BorderBrush = new SolidColorBrush(RenkAraclari.Coz(ogrRenk[s.Tam("personel_id")], Colors.SlateGray)), Cursor = System.Windows.Input.Cursors.Hand };
+                    ders.Children.Add(ayrinti);
+                    var kutu2 = new Border { Child = ders, Padding = new Thickness(7, 4, 6, 4), Margin = new Thickness(0, 0, 0, 4), BorderThickness = new Thickness(4, 0, 0, 0), BorderBrush = new SolidColorBrush(RenkAraclari.Coz(ogretmenRenk[s.Tam("personel_id")], Colors.SlateGray)), Cursor = System.Windows.Input.Cursors.Hand };
                     kutu2.SetResourceReference(Border.BackgroundProperty, "CardAltBrush");
                     var programId = s.Id; // satır kaydına git
                     // Marked handled so the click does not also reach the parent elements.
