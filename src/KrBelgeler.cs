@@ -167,7 +167,7 @@ public static class KrBelgeler
                 ("Öğrenci", kayit.Bos("ogrenci_id") ? "—" : K(app.GorunumAdi("ogrenci", kayit.Tam("ogrenci_id")))),
                 ("Ödeme yöntemi", app.Goster("tahsilat", "odeme_yontemi", kayit["odeme_yontemi"])
                     + (!kayit.Bos("banka_ref") ? " · " + K(kayit.Metin("banka_ref")) : "")),
-                ("Tahsil eden", K(app.KullaniciAdi(kayit.Bos("tahsil_eden") ? (long?)null : kayit.Tam("tahsil_eden")))),
+                ("Tahsil eden", K(app.KullaniciAdi(kayit.Bos("tahsil_eden") ? null : kayit.Tam("tahsil_eden")))),
             });
         });
         b.Toplamlar(new[] { ("Alınan tutar", ValueFormatter.ParaBicim(kayit["tutar"], "₺")) });

@@ -17,7 +17,7 @@ public static class KrDemo
         DateTime haftaBasi = Saat.Bugun.AddDays(-(ValueFormatter.IsoGun(Saat.Bugun) - 1)), donemBasGunu = haftaBasi.AddDays(-35);
         string donemBas = donemBasGunu.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // 266 days is exactly 38 weeks, so the term also ends on the weekday it starts on.
-        string donemBit = ValueFormatter.TarihEkle(donemBas, 266, "day"); // ~266 gün
+        string donemBit = ValueFormatter.TarihEkle(donemBas, 266, "day");
         DateTime baslangic = Cevir.Tarih(donemBas)!.Value;
         // A term starting in July or later belongs to that year's school year. Otherwise it
         // belongs to the previous one. A September 2024 start and a March 2025 start both give
@@ -73,7 +73,8 @@ public static class KrDemo
         };
         // Pay fields are zero where the working type does not use them. ders_ucretli uses the
         // hourly rates, kadrolu the monthly fixed pay, prim_usulu the rate alone, and
-        // sabit_arti_prim both the fixed pay and the rate.
+        // sabit_arti_prim both the fixed pay and the rate. Group lessons are paid by the hour for
+        // every type, so Ece also has an hourly rate.
         foreach ((string k, string ad, string gorev, string brans, string tip, decimal dU, decimal eU, decimal bU, decimal prim, decimal aylik, string renk, int? izinGun, long? kul) in personeller)
             pr[k] = Ekle("personel", new() {
                 ["ad_soyad"] = ad, ["tckn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["eposta"] = Demo.Eposta(ad),
@@ -137,7 +138,7 @@ public static class KrDemo
 
         // ===== Kazanımlar =====
         Dictionary<string, List<long>> kz = [];
-        string[] gorevOrnekleri = ["Konu anlatım föyü + 40 soruluk tarama testi","Video ders + yaprak test (2 adet)","Soru bankası ilgili bölüm, 30 soru","Kurum etüt föyü ve çözümlü örnekler"];
+        string[] kaynakOnerileri = ["Konu anlatım föyü + 40 soruluk tarama testi","Video ders + yaprak test (2 adet)","Soru bankası ilgili bölüm, 30 soru","Kurum etüt föyü ve çözümlü örnekler"];
         var kazanimlar = new (string ders, (string kod, string ad, int agirlik)[] liste)[] {
             ("matematik", new[]{("M.8.1.1","Çarpanlar ve katlar (EBOB-EKOK)",4),("M.8.1.2","Üslü ifadeler",4),("M.8.1.3","Kareköklü ifadeler",5),("M.8.1.4","Veri analizi",3),("M.8.1.5","Basit olayların olma olasılığı",3),("M.8.2.1","Cebirsel ifadeler ve özdeşlikler",4),("M.8.2.2","Doğrusal denklemler",4),("M.8.2.3","Eşitsizlikler",3),("M.8.3.1","Üçgenler",4),("M.8.3.2","Eşlik ve benzerlik",3)}),
             ("turkce", new[]{("T.8.1","Sözcükte anlam",4),("T.8.2","Cümlede anlam",4),("T.8.3","Paragrafta anlam",5),("T.8.4","Fiilimsiler",3),("T.8.5","Cümlenin ögeleri",3),("T.8.6","Yazım kuralları ve noktalama",3)}),
@@ -159,7 +160,7 @@ public static class KrDemo
                 kz[dersAd].Add(Ekle("kazanim", new() {
                     ["kod"] = kod, ["sinav_turu"] = "lgs", ["ders"] = dersAd, ["ad"] = ad, ["unite"] = (i + 1) + ". ünite",
                     ["cikma_agirligi"] = agirlik, ["onerilen_calisma_dk"] = agirlik >= 4 ? 75 : 60,
-                    ["kaynak_onerisi"] = Demo.Sec(gorevOrnekleri), ["aktif"] = 1
+                    ["kaynak_onerisi"] = Demo.Sec(kaynakOnerileri), ["aktif"] = 1
                 }));
             }
         }
@@ -229,10 +230,10 @@ public static class KrDemo
             bool bireysel = o.Yer is "piyano" or "gitar";
             string? subeKod = bireysel ? null : o.Yer;
             string progKod = bireysel ? o.Yer : subeProgram[o.Yer];
-            ProgBilgi ynk = fiyatlar[progKod];
+            ProgBilgi progBilgi = fiyatlar[progKod];
             // Fiyat = programın listesi + ek kalemleri; üst üste biner.
-            List<Kayit> kalemler = [new() { ["kalem_turu"] = "kurs_ucreti", ["aciklama"] = ynk.Ad, ["miktar"] = 1, ["birim_fiyat"] = o.Hak != null ? CourseTools.Yuvarla(ynk.Fiyat * o.Hak.Value / 8, 2) : ynk.Fiyat }];
-            foreach ((string key, string etiket, decimal fiyat) in ynk.Ekler)
+            List<Kayit> kalemler = [new() { ["kalem_turu"] = "kurs_ucreti", ["aciklama"] = progBilgi.Ad, ["miktar"] = 1, ["birim_fiyat"] = o.Hak != null ? CourseTools.Yuvarla(progBilgi.Fiyat * o.Hak.Value / 8, 2) : progBilgi.Fiyat }];
+            foreach ((string key, string etiket, decimal fiyat) in progBilgi.Ekler)
             {
                 // Extras listed in Haric are left out of the invoice lines. Nil gets no costume
                 // line.
@@ -259,10 +260,10 @@ public static class KrDemo
             // With installments, the down payment is 20% of the net (50% for packages), rounded to
             // the nearest 100. A net of 40,130 gives 8,000, or 20,100 for a package. Without
             // installments the down payment is the full net.
-            decimal pesinAt = taksit > 0 ? Math.Round(kh.Net * (ynk.Paket ? 0.5m : 0.2m) / 100, 0, MidpointRounding.AwayFromZero) * 100 : kh.Net;
+            decimal pesinAt = taksit > 0 ? Math.Round(kh.Net * (progBilgi.Paket ? 0.5m : 0.2m) / 100, 0, MidpointRounding.AwayFromZero) * 100 : kh.Net;
             // Ayla's package is backdated 21 days before the term so that her package is further
             // along than the others.
-            string? paketBaslangic = ynk.Paket ? (o.Ad == "Ayla" ? ValueFormatter.TarihEkle(donemBas, -21, "day") : donemBas) : null;
+            string? paketBaslangic = progBilgi.Paket ? (o.Ad == "Ayla" ? ValueFormatter.TarihEkle(donemBas, -21, "day") : donemBas) : null;
             bool mebKapsaminda = progKod is "lgs" or "yks" or "ara" or "ing";
             // The MEBBIS entry is randomized at 85% and only applies to the MEB-covered programs.
             // Late registrations are never entered.
@@ -276,7 +277,7 @@ public static class KrDemo
                 ["baslangic"] = paketBaslangic,
                 ["indirim_turleri"] = string.Join(",", uygunIndirim.Distinct()), ["ozel_indirim_orani"] = o.Ozel,
                 ["burs_orani"] = o.Burs ?? 0, ["pesinat"] = pesinAt, ["taksit_sayisi"] = taksit,
-                ["ilk_vade"] = taksit > 0 ? (ynk.Paket || o.GecKayit ? ValueFormatter.TarihEkle(kayitTarihi, 30, "day") : sonOdeme) : null,
+                ["ilk_vade"] = taksit > 0 ? (progBilgi.Paket || o.GecKayit ? ValueFormatter.TarihEkle(kayitTarihi, 30, "day") : sonOdeme) : null,
                 ["paket_toplam_hak"] = o.Hak,
                 ["durum"] = durumKayit,
                 ["sozlesme_imzali"] = durumKayit == "aktif" ? 1 : 0,
@@ -364,13 +365,13 @@ public static class KrDemo
         };
         string dun = ValueFormatter.TarihEkle(bugun, -1, "day");
         // Dünün son dersi yoklaması alınmamış, planlandı durumunda bırakılır.
-        ProgSatiri? sonDolanSatir = null;
+        ProgSatiri? dununSonSatiri = null;
         // This picks yesterday's slot with the latest start time. "HH:mm" strings compare
         // correctly by ordinal because they are zero-padded.
         foreach (ProgSatiri s in programlar)
         {
             if (s.Gun != CourseTools.GunKodu(dun)) continue;
-            if (sonDolanSatir == null || string.CompareOrdinal(s.Bas, sonDolanSatir.Bas) > 0) sonDolanSatir = s;
+            if (dununSonSatiri == null || string.CompareOrdinal(s.Bas, dununSonSatiri.Bas) > 0) dununSonSatiri = s;
         }
         List<long> yapilanlar = [];
         // Dates are walked as "yyyy-MM-dd" strings, which sort correctly by ordinal. The loop
@@ -399,7 +400,7 @@ public static class KrDemo
                     oturum["durum"] = "iptal_kurum";
                 if (s.Ogretmen == "hakan" && gunKodu == "cum" && hafta == 3)
                     oturum["durum"] = "iptal_ogretmen";
-                bool sonGunSatiri = sonDolanSatir != null && t == dun && s.Id == sonDolanSatir.Id;
+                bool sonGunSatiri = dununSonSatiri != null && t == dun && s.Id == dununSonSatiri.Id;
                 // Yesterday's last slot stays planned with no topic or homework. No attendance
                 // rows are added for it further down.
                 if (sonGunSatiri) { oturum["durum"] = "planlandi"; oturum["islenen_konu"] = null; oturum["odev"] = null; }
@@ -407,9 +408,9 @@ public static class KrDemo
                 List<(long OgrId, long? KayitId)> katilimcilar = [];
                 if (s.Sube != null)
                 {
-                    if (subeOgrenciler.TryGetValue(s.Sube, out List<(long OgrId, long KayitId, string Tarih)>? list2))
+                    if (subeOgrenciler.TryGetValue(s.Sube, out List<(long OgrId, long KayitId, string Tarih)>? subeKayitlari))
                     {
-                        foreach (var (o, kId, tarihKayit) in list2)
+                        foreach (var (o, kId, tarihKayit) in subeKayitlari)
                         {
                             // A student is not listed on days before their registration date.
                             if (string.CompareOrdinal(t, tarihKayit) < 0) continue;
@@ -424,7 +425,7 @@ public static class KrDemo
                 {
                     // Package students use their package enrollment. Otherwise the student id
                     // comes from og, with the enrollment id if there is one, or null.
-                    if (s.Ogrenci != null && paketKayit.TryGetValue(s.Ogrenci, out var q)) katilimcilar.Add((q.OgrId, q.KayitId));
+                    if (s.Ogrenci != null && paketKayit.TryGetValue(s.Ogrenci, out var paket)) katilimcilar.Add((paket.OgrId, paket.KayitId));
                     else if (s.Ogrenci != null) katilimcilar.Add((og[s.Ogrenci], kayitlar.TryGetValue(s.Ogrenci, out KayitBilgi? kb) ? kb.Id : null));
                 }
 
@@ -457,7 +458,7 @@ public static class KrDemo
                         yokl.Add(new()
                         {
                             ["ogrenci_id"] = oId, ["kayit_id"] = kId, ["durum"] = durum,
-                            ["gec_dk"] = durum == "gec_geldi" ? (object?)Demo.Sayi(12, 25) : null, ["bildirim_zamani"] = bildZamani
+                            ["gec_dk"] = durum == "gec_geldi" ? Demo.Sayi(12, 25) : null, ["bildirim_zamani"] = bildZamani
                         });
                     }
                 }
@@ -479,36 +480,36 @@ public static class KrDemo
             }
         }
         // Notifications run after all sessions and attendance exist.
-        foreach (long oId in yapilanlar) CourseTools.DevamsizlikBildirimleri(app, oId);
+        foreach (long yapilanId in yapilanlar) CourseTools.DevamsizlikBildirimleri(app, yapilanId);
 
         // ===== Tahsilatlar =====
         string[] odemeYontemleri = ["nakit","kredi_karti","kredi_karti","havale_eft"];
         string[] aksamayla = ["Yusuf Demir","Ömer Polat","Alp Doğan","Mira Ateş"];
-        // Payments are made only for active enrollments. Enrollments that are pending or later
-        // marked as left were active here, so the leaving student also has payments.
+        // Payments are made only for enrollments created as active; pending ones are skipped. The
+        // leaving student was still active at this point, so it also has payments.
         foreach ((string ad, KayitBilgi k) in kayitlar)
         {
             if (k.Durum != "aktif") continue;
             // Installments are read in sequence order, and the first future due date ends the
-            // loop. Later ones then stay unpaid even if they were cheaper.
-            foreach (Kayit tlr in app.Listele("taksit", new Kosul { ["kayit_id"] = k.Id, ["durum !="] = "iptal" }, "sira_no ASC", null, 0))
+            // loop. Later ones then stay unpaid.
+            foreach (Kayit taksitKaydi in app.Listele("taksit", new Kosul { ["kayit_id"] = k.Id, ["durum !="] = "iptal" }, "sira_no ASC", null, 0))
             {
-                if (string.CompareOrdinal(tlr.Metin("vade_tarihi"), bugun) > 0)
+                if (string.CompareOrdinal(taksitKaydi.Metin("vade_tarihi"), bugun) > 0)
                     break; // gelecek taksitler ödenmemiş kalsın
 
                 // Students in the late-payer list pay only the down payment (sequence 0). Everyone
                 // else has a 12% chance of stopping at each later installment.
-                if (tlr.Tam("sira_no") > 0 && aksamayla.Contains(ad)) break;
-                if (tlr.Tam("sira_no") > 0 && Demo.Olasilik(12)) break;
+                if (taksitKaydi.Tam("sira_no") > 0 && aksamayla.Contains(ad)) break;
+                if (taksitKaydi.Tam("sira_no") > 0 && Demo.Olasilik(12)) break;
 
                 // The down payment is paid on its due date, and other installments 0–4 days late.
                 // A date in the future is pulled back to today.
-                string od = ValueFormatter.TarihEkle(tlr.Metin("vade_tarihi"), tlr.Tam("sira_no") == 0 ? 0 : (int)Demo.Sayi(0, 4), "day");
+                string od = ValueFormatter.TarihEkle(taksitKaydi.Metin("vade_tarihi"), taksitKaydi.Tam("sira_no") == 0 ? 0 : (int)Demo.Sayi(0, 4), "day");
                 string tarihTaksit = string.CompareOrdinal(bugun, od) < 0 ? bugun : od;
                 // Payments older than seven days are treated as invoiced.
                 bool faturali = string.CompareOrdinal(tarihTaksit, ValueFormatter.TarihEkle(bugun, -7, "day")) < 0;
                 Ekle("tahsilat", new() {
-                    ["tarih"] = tarihTaksit, ["veli_id"] = k.Veli, ["kayit_id"] = k.Id, ["tutar"] = tlr.Ondalik("tutar"),
+                    ["tarih"] = tarihTaksit, ["veli_id"] = k.Veli, ["kayit_id"] = k.Id, ["tutar"] = taksitKaydi.Ondalik("tutar"),
                     ["odeme_yontemi"] = Demo.Sec(odemeYontemleri), ["tahsil_eden"] = Demo.Sec(new[] { kSekreter, kMuhasebe }),
                     ["fatura_kesildi"] = faturali ? 1 : 0,
                     ["fatura_no"] = faturali ? "EAR" + Saat.Simdi.Year.ToString(Inv) + Demo.Sayi(100000000, 999999999) : null
@@ -518,9 +519,9 @@ public static class KrDemo
         // Havale: Ahmet tüm taksitleri ödemiş
         Ekle("tahsilat", new() { ["tarih"] = ValueFormatter.TarihEkle(bugun, -4, "day"), ["veli_id"] = kayitlar["Ahmet Yılmaz"].Veli, ["tutar"] = 45000, ["odeme_yontemi"] = "havale_eft", ["banka_ref"] = "EFT " + Demo.Sayi(1000000, 9999999), ["tahsil_eden"] = kMuhasebe, ["aciklama"] = "Kalan tüm taksitler peşin ödendi." });
         // Tahsilatın iptali örneği
-        long testiTahsId = Ekle("tahsilat", new() { ["tarih"] = ValueFormatter.TarihEkle(bugun, -2, "day"), ["veli_id"] = kayitlar["Duru Öztürk"].Veli, ["kayit_id"] = kayitlar["Duru Öztürk"].Id, ["tutar"] = 5000, ["odeme_yontemi"] = "nakit", ["tahsil_eden"] = kSekreter });
+        long iptalTahsilatId = Ekle("tahsilat", new() { ["tarih"] = ValueFormatter.TarihEkle(bugun, -2, "day"), ["veli_id"] = kayitlar["Duru Öztürk"].Veli, ["kayit_id"] = kayitlar["Duru Öztürk"].Id, ["tutar"] = 5000, ["odeme_yontemi"] = "nakit", ["tahsil_eden"] = kSekreter });
         // Passing an id updates the payment just created instead of adding a new one.
-        Ekle("tahsilat", new() { ["iptal"] = 1, ["iptal_nedeni"] = "Yanlış veliye girildi" }, null, testiTahsId);
+        Ekle("tahsilat", new() { ["iptal"] = 1, ["iptal_nedeni"] = "Yanlış veliye girildi" }, null, iptalTahsilatId);
         // Ayrılma: Berat Aydın
         if (ayrilmaBilgisi.HasValue)
         {
@@ -586,23 +587,23 @@ public static class KrDemo
         // --- Hakedişler ---
         DateTime oncekiAy = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(-1);
         // For a previous month of March 2025 this gives "2025-03", "2025-03-01" and "2025-03-31".
-        string dBas = oncekiAy.ToString("yyyy-MM", Inv), vBas = dBas + "-01", vBit = oncekiAy.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Inv);
-        foreach ((string k, string hdr) in new[] { ("selin", "odendi"), ("kemal", "onaylandi"), ("deniz", "onaylandi"), ("ece", "taslak") })
+        string donemAy = oncekiAy.ToString("yyyy-MM", Inv), ayBasi = donemAy + "-01", aySonu = oncekiAy.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Inv);
+        foreach ((string k, string hedefDurum) in new[] { ("selin", "odendi"), ("kemal", "onaylandi"), ("deniz", "onaylandi"), ("ece", "taslak") })
         {
             Kayit personel = app.Bul("personel", pr[k])!;
-            List<Kayit> kalemler = CourseTools.HakedisKalemleri(app, personel, vBas, vBit);
+            List<Kayit> kalemler = CourseTools.HakedisKalemleri(app, personel, ayBasi, aySonu);
             // Staff with no pay lines for the month are skipped.
             if (kalemler.Count == 0) continue;
             // Every statement is created as a draft and then moved forward one status at a time,
             // so "odendi" always passes through "onaylandi".
-            long hakId = Ekle("ogretmen_hakedis", new() { ["personel_id"] = personel.Id, ["donem_ay"] = dBas, ["baslangic"] = vBas, ["bitis"] = vBit, ["durum"] = "taslak", ["aciklama"] = "Ay sonu toplu hakediş (yoklamadan)", ["ek_odeme"] = k == "selin" ? 750 : 0 }, kalemler);
-            if (hdr != "taslak")
+            long hakId = Ekle("ogretmen_hakedis", new() { ["personel_id"] = personel.Id, ["donem_ay"] = donemAy, ["baslangic"] = ayBasi, ["bitis"] = aySonu, ["durum"] = "taslak", ["aciklama"] = "Ay sonu toplu hakediş (yoklamadan)", ["ek_odeme"] = k == "selin" ? 750 : 0 }, kalemler);
+            if (hedefDurum != "taslak")
             {
                 Ekle("ogretmen_hakedis", new() { ["durum"] = "onaylandi" }, null, hakId);
             }
-            if (hdr == "odendi")
+            if (hedefDurum == "odendi")
             {
-                string odemeTarihi = ValueFormatter.TarihEkle(vBit, 5, "day");
+                string odemeTarihi = ValueFormatter.TarihEkle(aySonu, 5, "day");
                 // Payment is dated five days after the month ends, but never later than today.
                 Ekle("ogretmen_hakedis", new() { ["durum"] = "odendi", ["odeme_tarihi"] = string.CompareOrdinal(odemeTarihi, bugun) < 0 ? odemeTarihi : bugun }, null, hakId);
             }
@@ -662,7 +663,7 @@ public static class KrDemo
         // opt-in values are then ignored.
         long VeliEkle(string adSoyad, string yakinlik, int? riza, int? iys)
         {
-            if (veliler.TryGetValue(adSoyad, out long mId)) return mId;
+            if (veliler.TryGetValue(adSoyad, out long mevcutId)) return mevcutId;
             long id = Ekle("veli", new() {
                 ["ad_soyad"] = adSoyad, ["yakinlik"] = yakinlik, ["tckn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(),
                 ["telefon2"] = Demo.Olasilik(40) ? Demo.Telefon() : null, ["eposta"] = Demo.Eposta(adSoyad),
@@ -680,11 +681,11 @@ public static class KrDemo
         // loop.
         void ProgramEkle(string gun, string bas, string bit, string ders, string ogretmen, string? derslik, string? sube, string tur = "grup", string? ogrenci = null)
         {
-            long? kId = ogrenci != null && paketKayit.TryGetValue(ogrenci, out var pq) ? pq.KayitId : null;
+            long? kId = ogrenci != null && paketKayit.TryGetValue(ogrenci, out var paket) ? paket.KayitId : null;
             long dId = Ekle("ders_programi", new() {
                 ["tur"] = tur, ["gun"] = gun, ["baslangic_saat"] = bas, ["bitis_saat"] = bit, ["ders_adi"] = ders,
-                ["personel_id"] = pr[ogretmen], ["derslik_id"] = derslik != null ? dl[derslik] : (object?)null,
-                ["sube_id"] = sube != null ? sb[sube] : (object?)null, ["ogrenci_id"] = ogrenci != null ? og[ogrenci] : (object?)null, ["kayit_id"] = kId,
+                ["personel_id"] = pr[ogretmen], ["derslik_id"] = derslik != null ? dl[derslik] : null,
+                ["sube_id"] = sube != null ? sb[sube] : null, ["ogrenci_id"] = ogrenci != null ? og[ogrenci] : null, ["kayit_id"] = kId,
                 ["gecerlilik_baslangic"] = donemBas, ["gecerlilik_bitis"] = donemBit, ["aktif"] = 1
             });
             programlar.Add(new ProgSatiri(dId, gun, sube, ogrenci, ogretmen, ders, tur, bas));

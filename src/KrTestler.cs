@@ -36,16 +36,16 @@ public static class KrTestler
         Kayit? veliEk = null, Kayit? ogrEk = null)
     {
         var v = (veliEk ?? new Kayit()).Kopya();
-        var vt = new Kayit { ["ad_soyad"] = ad + " Veli", ["telefon"] = "0532" + Random.Shared.Next(1_000_000, 9_999_999).ToString(CultureInfo.InvariantCulture), ["riza_iletisim"] = 1 };
+        var veliVarsayilan = new Kayit { ["ad_soyad"] = ad + " Veli", ["telefon"] = "0532" + Random.Shared.Next(1_000_000, 9_999_999).ToString(CultureInfo.InvariantCulture), ["riza_iletisim"] = 1 };
         // Default values fill only keys the caller did not supply, so a caller can set consent to
         // 0 or change the target exam.
-        foreach (var (k, deger) in vt)
+        foreach (var (k, deger) in veliVarsayilan)
             if (!v.ContainsKey(k)) v[k] = deger;
         long veli = app.Kaydet("veli", v, null, null, KaydetSecenek.SessizSecenek);
 
         var o = (ogrEk ?? new Kayit()).Kopya();
-        var ot = new Kayit { ["ad"] = ad, ["soyad"] = "Test", ["veli_id"] = veli, ["hedef_sinav"] = "lgs" };
-        foreach (var (k, deger) in ot)
+        var ogrVarsayilan = new Kayit { ["ad"] = ad, ["soyad"] = "Test", ["veli_id"] = veli, ["hedef_sinav"] = "lgs" };
+        foreach (var (k, deger) in ogrVarsayilan)
             if (!o.ContainsKey(k)) o[k] = deger;
         long ogrenci = app.Kaydet("ogrenci", o, null, null, KaydetSecenek.SessizSecenek);
         return (veli, ogrenci);
@@ -127,10 +127,10 @@ public static class KrTestler
             long sekreter = app.KullaniciOlustur("Kural Sekreter", "kural.sekreter@ornek.example", "Test1234", "sekreter");
             long ogrenci2 = YeniOgrenci(app, "Onay").ogrenci;
             app.Kimlik.OturumAc(sekreter);
-            long mid;
+            long onayKayitId;
             try
             {
-                mid = app.Kaydet("kayit", new Kayit
+                onayKayitId = app.Kaydet("kayit", new Kayit
                     {
                         ["tarih"] = tarih,
                         ["ogrenci_id"] = ogrenci2,
@@ -152,7 +152,7 @@ public static class KrTestler
                     app.Kimlik.Cikis();
             }
 
-            var onayli = app.Bul("kayit", mid)!;
+            var onayli = app.Bul("kayit", onayKayitId)!;
             // If the combined rate is within the secretary limit, no approval is needed, so only
             // an over-limit rate must leave the enrolment pending.
             app.Dogrula(tavan <= CourseTools.AyarOndalik(app, "sekreter_indirim_limiti", 15m)
@@ -160,15 +160,15 @@ public static class KrTestler
                 "Sekreterin limit üstü indirimi onaya düşmeli, durum: " + onayli.Metin("durum"));
             // A pending enrolment must not have a payment plan yet; the plan is expected only once
             // it becomes active.
-            app.Dogrula(onayli.Metin("durum") != "onay_bekliyor" || app.Say("taksit", new Kosul { ["kayit_id"] = mid }) == 0,
+            app.Dogrula(onayli.Metin("durum") != "onay_bekliyor" || app.Say("taksit", new Kosul { ["kayit_id"] = onayKayitId }) == 0,
                 "Onay bekleyen kayıtta taksit oluşmamalı.");
 
             // This save runs under the restored session, which is what approves the pending
             // enrolment.
-            app.Kaydet("kayit", new Kayit { ["durum"] = "aktif" }, mid);
-            onayli = app.Bul("kayit", mid)!;
+            app.Kaydet("kayit", new Kayit { ["durum"] = "aktif" }, onayKayitId);
+            onayli = app.Bul("kayit", onayKayitId)!;
             // The approver recorded is the restored user, or 0 when no one was signed in.
-            app.Dogrula(onayli.Metin("durum") == "aktif" && app.Say("taksit", new Kosul { ["kayit_id"] = mid }) == 4
+            app.Dogrula(onayli.Metin("durum") == "aktif" && app.Say("taksit", new Kosul { ["kayit_id"] = onayKayitId }) == 4
                         && onayli.Tam("onaylayan") == (kullanici?.Id ?? 0L),
                 "Yönetici onayıyla kayıt etkinleşmeli ve plan oluşmalı.");
         });
@@ -176,7 +176,7 @@ public static class KrTestler
         d.Test("Tahsilat en eski vadeden dağıtılır, artanı avansa yazılır, iptal geri alır", app =>
         {
             var (veli, ogrenci) = YeniOgrenci(app, "Tahsilat", null, new Kayit { ["hedef_sinav"] = "yabanci_dil" });
-            long EnrollmentId = app.Kaydet("kayit", new Kayit
+            long kayitId = app.Kaydet("kayit", new Kayit
                 {
                     ["ogrenci_id"] = ogrenci,
                     ["kurs_programi_id"] = Kosulsuz(app, "SELECT `id` FROM `kurs_programi` WHERE `kod` = 'ING-A2'"),
@@ -188,12 +188,12 @@ public static class KrTestler
                 }, null, new[] { new Kayit { ["kalem_turu"] = "kurs_ucreti", ["miktar"] = 1, ["birim_fiyat"] = 9000 } });
 
             // 9000 net, peşinat 2000 → kalan 7000 üç taksite: 2333 / 2333 / 2334
-            List<Kayit> LoadInstallments() => app.Listele("taksit", new Kosul { ["kayit_id"] = EnrollmentId }, "sira_no ASC");
+            List<Kayit> LoadInstallments() => app.Listele("taksit", new Kosul { ["kayit_id"] = kayitId }, "sira_no ASC");
             var t0 = LoadInstallments();
             app.Dogrula(t0.Count == 4 && t0[1].Ondalik("tutar") == 2333m && t0[3].Ondalik("tutar") == 2334m,
                 "Plan 2000 + 2333 + 2333 + 2334 olmalı.");
 
-            long PaymentId = app.Kaydet("tahsilat", new Kayit
+            long tahsilatId = app.Kaydet("tahsilat", new Kayit
             {
                 ["veli_id"] = veli,
                 ["tutar"] = 3000,
@@ -224,7 +224,7 @@ public static class KrTestler
                 "Tüm taksitler ödenmeli ve 4000 avansa yazılmalı, avans: " + avans);
 
             // İptal geri alır
-            app.Kaydet("tahsilat", new Kayit { ["iptal"] = 1, ["iptal_nedeni"] = "Test iptali" }, PaymentId);
+            app.Kaydet("tahsilat", new Kayit { ["iptal"] = 1, ["iptal_nedeni"] = "Test iptali" }, tahsilatId);
             var t3 = LoadInstallments();
             // Cancelling the first payment removes its shares: the down payment drops to 0 and
             // instalment 1 keeps only the 1333 from the second payment.
@@ -236,7 +236,7 @@ public static class KrTestler
             app.Dogrula(Math.Abs(CourseTools.VeliBorc(app, veli) - 3000m) < 0.01m,
                 "Velinin açık borcu 3000 olmalı, bulunan: " + CourseTools.VeliBorc(app, veli));
             // The amount of a saved payment is fixed; a later edit must raise Hata.
-            app.Dogrula(Engellendi(() => app.Kaydet("tahsilat", new Kayit { ["tutar"] = 1 }, PaymentId)),
+            app.Dogrula(Engellendi(() => app.Kaydet("tahsilat", new Kayit { ["tutar"] = 1 }, tahsilatId)),
                 "Tahsilat tutarı sonradan değiştirilememeli.");
         });
 
@@ -264,19 +264,19 @@ public static class KrTestler
                 ["prim_orani"] = 40,
                 ["aktif"] = 1
             });
-            long StudentId = YeniOgrenci(app, "Paket", null, new Kayit { ["hedef_sinav"] = "muzik" }).ogrenci;
+            long ogrenci = YeniOgrenci(app, "Paket", null, new Kayit { ["hedef_sinav"] = "muzik" }).ogrenci;
 
-            long EnrollmentId = app.Kaydet("kayit", new Kayit
+            long kayitId = app.Kaydet("kayit", new Kayit
             {
                 ["tarih"] = "2031-02-01",
                 ["baslangic"] = "2031-02-01",
-                ["ogrenci_id"] = StudentId,
+                ["ogrenci_id"] = ogrenci,
                 ["kurs_programi_id"] = program,
                 ["taksit_sayisi"] = 0,
                 ["durum"] = "aktif"
             }, null, new[] { new Kayit { ["kalem_turu"] = "kurs_ucreti", ["miktar"] = 1, ["birim_fiyat"] = 6400 } });
 
-            var kk = app.Bul("kayit", EnrollmentId)!;
+            var kk = app.Bul("kayit", kayitId)!;
             // The package period is 60 days from 1 February 2031, which lands on 2 April 2031.
             app.Dogrula(kk.Tam("paket_toplam_hak") == 8 && kk.Metin("paket_bitis") == "2031-04-02",
                 "Paket hakkı ve geçerlilik programdan gelmeli: " + kk.Metin("paket_toplam_hak") + " / " + kk.Metin("paket_bitis"));
@@ -290,9 +290,9 @@ public static class KrTestler
                     ["tur"] = tur,
                     ["ders_adi"] = "piyano",
                     ["personel_id"] = pers,
-                    ["ogrenci_id"] = StudentId,
+                    ["ogrenci_id"] = ogrenci,
                     ["durum"] = durum
-                }, null, new[] { new Kayit { ["ogrenci_id"] = StudentId, ["kayit_id"] = EnrollmentId, ["durum"] = yoklama, ["bildirim_zamani"] = bildirim } });
+                }, null, new[] { new Kayit { ["ogrenci_id"] = ogrenci, ["kayit_id"] = kayitId, ["durum"] = yoklama, ["bildirim_zamani"] = bildirim } });
 
             // Of these seven sessions, four consume the package: attended, makeup attended, the
             // late notice and the no-show. Cancellations notified 24 hours ahead create makeup
@@ -307,7 +307,7 @@ public static class KrTestler
             // counts as a used lesson.
             Oturum("2031-03-05", "yapildi", "haber_verdi_iptal", "2031-03-05 08:00:00");
 
-            kk = app.Bul("kayit", EnrollmentId)!;
+            kk = app.Bul("kayit", kayitId)!;
             app.Dogrula(kk.Tam("paket_kullanilan") == 4 && kk.Tam("paket_kalan") == 4,
                 "Kullanılan 4, kalan 4 olmalı: " + kk.Metin("paket_kullanilan") + " / " + kk.Metin("paket_kalan"));
             app.Dogrula(kk.Tam("telafi_olusan") == 2 && kk.Tam("telafi_kullanilan") == 1,
@@ -421,17 +421,17 @@ public static class KrTestler
                 "Çalışma planı 2 kazanım, 15 dakikalık bloklar içermeli.");
             // Last() keeps one duration per lesson; each lesson here has a single learning
             // outcome.
-            var arti = plan.GroupBy(x => x.Ders).ToDictionary(g => g.Key, g => g.Last().Sure);
-            app.Dogrula(arti["turkce"] >= arti["matematik"], "Daha zayıf kazanıma daha fazla süre ayrılmalı.");
+            var sureler = plan.GroupBy(x => x.Ders).ToDictionary(g => g.Key, g => g.Last().Sure);
+            app.Dogrula(sureler["turkce"] >= sureler["matematik"], "Daha zayıf kazanıma daha fazla süre ayrılmalı.");
         });
 
         d.Test("Haftalık program ve ders oturumu çakışması engellenir", app =>
         {
-            long Teacher1Id = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Çakışma Öğretmen 1", ["gorev"] = "ogretmen", ["aktif"] = 1 });
-            long Teacher2Id = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Çakışma Öğretmen 2", ["gorev"] = "ogretmen", ["aktif"] = 1 });
-            long ClassroomId = app.Kaydet("derslik", new Kayit { ["ad"] = "Test dersliği", ["kapasite"] = 10, ["aktif"] = 1 });
-            long StudentAId = YeniOgrenci(app, "ÇakışmaA").ogrenci;
-            long StudentBId = YeniOgrenci(app, "ÇakışmaB").ogrenci;
+            long ogretmen1 = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Çakışma Öğretmen 1", ["gorev"] = "ogretmen", ["aktif"] = 1 });
+            long ogretmen2 = app.Kaydet("personel", new Kayit { ["ad_soyad"] = "Çakışma Öğretmen 2", ["gorev"] = "ogretmen", ["aktif"] = 1 });
+            long derslikId = app.Kaydet("derslik", new Kayit { ["ad"] = "Test dersliği", ["kapasite"] = 10, ["aktif"] = 1 });
+            long ogrA = YeniOgrenci(app, "ÇakışmaA").ogrenci;
+            long ogrB = YeniOgrenci(app, "ÇakışmaB").ogrenci;
 
             long InsertSchedule(long pers, long ogr, long? derslik, string bas, string bit)
                 => app.Kaydet("ders_programi", new Kayit
@@ -447,16 +447,16 @@ public static class KrTestler
                     ["aktif"] = 1
                 });
 
-            InsertSchedule(Teacher1Id, StudentAId, ClassroomId, "07:00", "07:40");
+            InsertSchedule(ogretmen1, ogrA, derslikId, "07:00", "07:40");
             // Overlap is checked for the same teacher, classroom and student separately; the end
             // time of one lesson and the start of the next may meet without clashing.
-            app.Dogrula(Engellendi(() => InsertSchedule(Teacher1Id, StudentBId, null, "07:20", "08:00")),
+            app.Dogrula(Engellendi(() => InsertSchedule(ogretmen1, ogrB, null, "07:20", "08:00")),
                 "Aynı öğretmen çakışan saate yazılamamalı.");
-            app.Dogrula(Engellendi(() => InsertSchedule(Teacher2Id, StudentBId, ClassroomId, "07:30", "08:10")),
+            app.Dogrula(Engellendi(() => InsertSchedule(ogretmen2, ogrB, derslikId, "07:30", "08:10")),
                 "Aynı derslik çakışan saate yazılamamalı.");
-            app.Dogrula(Engellendi(() => InsertSchedule(Teacher2Id, StudentAId, null, "06:50", "07:10")),
+            app.Dogrula(Engellendi(() => InsertSchedule(ogretmen2, ogrA, null, "06:50", "07:10")),
                 "Aynı öğrenci çakışan saate yazılamamalı.");
-            app.Dogrula(!Engellendi(() => InsertSchedule(Teacher2Id, StudentBId, null, "07:40", "08:20")),
+            app.Dogrula(!Engellendi(() => InsertSchedule(ogretmen2, ogrB, null, "07:40", "08:20")),
                 "Bitişe bitişik ders çakışma sayılmamalı.");
 
             // Bitiş saati boşsa süre eklenerek bulunur (09:00 + 40 = 09:40)
@@ -467,8 +467,8 @@ public static class KrTestler
                     ["bitis_saat"] = "",
                     ["tur"] = "etut",
                     ["ders_adi"] = "matematik",
-                    ["personel_id"] = Teacher1Id,
-                    ["derslik_id"] = ClassroomId,
+                    ["personel_id"] = ogretmen1,
+                    ["derslik_id"] = derslikId,
                     ["durum"] = "yapildi"
                 }, null, new List<Kayit>());
             // An empty end time is filled from the 40-minute lesson length, so the second session
@@ -481,8 +481,8 @@ public static class KrTestler
                     ["bitis_saat"] = "",
                     ["tur"] = "etut",
                     ["ders_adi"] = "matematik",
-                    ["personel_id"] = Teacher2Id,
-                    ["derslik_id"] = ClassroomId,
+                    ["personel_id"] = ogretmen2,
+                    ["derslik_id"] = derslikId,
                     ["durum"] = "yapildi"
                 }, null, new List<Kayit>())),
                 "Aynı derslikte çakışan oturum açılamamalı.");
@@ -491,13 +491,13 @@ public static class KrTestler
         d.Test("Veli mesajında KVKK rızası, İYS onayı ve 18 yaş kuralı denetlenir", app =>
         {
             // Rızası olmayan velinin, ticari sayılmayan mesajı bile gönderilmemeli
-            var (veli, StudentId) = YeniOgrenci(app, "Mesaj",
+            var (veli, ogrenci) = YeniOgrenci(app, "Mesaj",
                 new Kayit { ["riza_iletisim"] = 0, ["iys_ticari_onay"] = 0 });
 
             long ticari = app.Kaydet("mesaj_kaydi", new Kayit
                 {
                     ["veli_id"] = veli,
-                    ["ogrenci_id"] = StudentId,
+                    ["ogrenci_id"] = ogrenci,
                     ["sablon"] = "kampanya"
                 }, null, null, KaydetSecenek.SessizSecenek);
             string GetMessageStatus(long mid) => app.Bul("mesaj_kaydi", mid)!.Metin("durum");
@@ -510,7 +510,7 @@ public static class KrTestler
             long bilgi = app.Kaydet("mesaj_kaydi", new Kayit
                 {
                     ["veli_id"] = veli,
-                    ["ogrenci_id"] = StudentId,
+                    ["ogrenci_id"] = ogrenci,
                     ["sablon"] = "devamsizlik"
                 }, null, null, KaydetSecenek.SessizSecenek);
             // Without contact consent even an informational message is refused.
@@ -521,7 +521,7 @@ public static class KrTestler
             long hazir = app.Kaydet("mesaj_kaydi", new Kayit
                 {
                     ["veli_id"] = veli,
-                    ["ogrenci_id"] = StudentId,
+                    ["ogrenci_id"] = ogrenci,
                     ["sablon"] = "gec_kalma"
                 }, null, null, KaydetSecenek.SessizSecenek);
             app.Dogrula(GetMessageStatus(hazir) == "hazirlandi" && app.Bul("mesaj_kaydi", hazir)!.Metin("icerik") != "",
@@ -531,7 +531,7 @@ public static class KrTestler
             app.Dogrula(Engellendi(() => app.Kaydet("mesaj_kaydi", new Kayit
                 {
                     ["veli_id"] = veli,
-                    ["ogrenci_id"] = StudentId,
+                    ["ogrenci_id"] = ogrenci,
                     ["sablon"] = "gec_kalma"
                 }, null, null, KaydetSecenek.SessizSecenek)),
                 "Aynı öğrenciye aynı gün aynı şablonla ikinci mesaj engellenmeli.");
